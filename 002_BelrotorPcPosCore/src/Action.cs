@@ -1,0 +1,7 @@
+namespace Belrotor.PcPos.Core
+{
+    /// <summary>
+    /// Parameterless void callback declared in this namespace.
+    /// </summary>
+    public delegate void Action();
+}
