@@ -1,5 +1,5 @@
 using PcPosActivex.Interfaces;
-using Belrotor.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Belrotor.PcPos.Core;
 using Belrotor.PcPos.Core.Common;
 using Belrotor.PcPos.Core.Jobs;

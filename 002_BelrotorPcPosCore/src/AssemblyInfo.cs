@@ -14,3 +14,4 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyCulture("")]
 
 [assembly: AssemblyVersion("5.1.*")]
+[assembly: InternalsVisibleTo("Tests")]

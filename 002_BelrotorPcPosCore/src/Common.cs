@@ -1,13 +1,13 @@
 using System;
 using System.Text;
 
-namespace Belrotor.PcPos.Core
+namespace Belrotor.PcPos.Core.Common
 {
     /// <summary>
     /// Static helpers shared by the packet classes: a stable string hash, and mapping of job status
     /// and terminal response codes to Persian messages.
     /// </summary>
-    public static class Common
+    public static partial class Utility
     {
 
         #region Private Member

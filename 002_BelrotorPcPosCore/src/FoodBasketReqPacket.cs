@@ -109,7 +109,7 @@ namespace Belrotor.PcPos.Core
                 index += 6;
                 result.TerminalId = new string(chars.GetRange(index, 8).ToArray()).TrimEnd('\0');
                 index += 8;
-                result.Merchant = new string(chars.GetRange(index, 15).ToArray()).TrimEnd('\0');
+                result.MerchantId = new string(chars.GetRange(index, 15).ToArray()).TrimEnd('\0');
                 index += 15;
                 result.TransactionDate = new string(chars.GetRange(index, 10).ToArray()).TrimEnd('\0');
                 index += 10;

@@ -12,7 +12,7 @@ namespace Belrotor.PcPos.Core
 
     internal class FoodBasketSafety : PcPosActivity<PosResult>
     {
-        internal FoodBasketSafety(IModem modem) : base(modem)
+        internal FoodBasketSafety(IModem modem, string dllVersion) : base(modem, dllVersion)
         {
             IsCanceled = false;
         }
@@ -22,6 +22,10 @@ namespace Belrotor.PcPos.Core
         private string TransactionFunctionCode { get; set; }
 
         private string OrderId { get; set; }
+
+        private PosResult Result { get; set; }
+
+        private int PcPosStatusCode;
 
         internal FoodBasketSafety SetOrderId(string orderId)
         {
@@ -40,7 +44,7 @@ namespace Belrotor.PcPos.Core
             return this;
         }
 
-        internal override PosResult Deserialize(byte[] buffer)
+        internal override PosResult DeSerialize(byte[] buffer, string orderId)
         {
             try
             {
@@ -103,7 +107,7 @@ namespace Belrotor.PcPos.Core
         /// and wait for Ack, then receive the response and acknowledge it. The modem is always
         /// disconnected in the outer finally.
         /// </summary>
-        internal override PosResult Start(string serialNo)
+        internal override PosResult Perform(string serialNo, string orderId)
         {
             NonTransactionMessage trManager = new NonTransactionMessage();
             var result = new PosResult();
@@ -136,9 +140,9 @@ namespace Belrotor.PcPos.Core
                 var packetTypePlaceHolder = new NonTransactionMessage();
                 packetTypePlaceHolder.SetPacketType(PacketType.Inm);
                 packetTypePlaceHolder.SetVersion(FrameVersion.Belrotor);
-                var request = Transmitter(packetTypePlaceHolder);
+                var request = Transmit(packetTypePlaceHolder, OrderId, out PcPosStatusCode);
 
-                // State is set by Transmitter from the terminal's reply; anything other than Ack
+                // State is set by Transmit from the terminal's reply; anything other than Ack
                 // ends the flow with the current PcPosStatusCode.
                 if (State == PacketType.Ack)
                 {
@@ -148,16 +152,16 @@ namespace Belrotor.PcPos.Core
                     trManager.SetSerialNo(serialNo);
                     trManager.SetFunctionCode(TransactionFunctionCode); // تراکنش فودبسکت سیف
                     trManager.SetAmount(Amount);
-                    request = Transmitter(trManager);
+                    request = Transmit(trManager, OrderId, out PcPosStatusCode);
 
                     if (State == PacketType.Ack)
                     {
                         try
                         {
-                            // Analyse sets State and, for a Response, fills Result from the
+                            // Analyze sets State and, for a Response, fills Result from the
                             // received frame.
                             request = Modem.Receive();
-                            Analyse(request);
+                            Analyze(request, OrderId, out PcPosStatusCode);
 
                             if (State == PacketType.Response)
                             {
@@ -177,7 +181,7 @@ namespace Belrotor.PcPos.Core
                         }
                         finally
                         {
-                            // The closing reply is sent even when Receive or Analyse throws: Ack
+                            // The closing reply is sent even when Receive or Analyze throws: Ack
                             // after Response or Eot, Eot on a modem timeout, Nack otherwise. It is
                             // skipped only when canceled.
                             if (!IsCanceled)
@@ -261,6 +265,11 @@ namespace Belrotor.PcPos.Core
             {
                 Modem.Disconnect();
             }
+        }
+
+        internal override PosResult DeSerializeExtraData(byte[] buffer, string orderId, PosResult result)
+        {
+            throw new NotSupportedException();
         }
 
         internal override void CheckConfigPolicy()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Belrotor.PcPos.Core.Common;
 
 namespace Belrotor.PcPos.Core
 {

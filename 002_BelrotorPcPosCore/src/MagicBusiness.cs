@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Timers;
-using Belrotor.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Belrotor.PcPos.Core.Common;
 using Belrotor.PcPos.Core.Models;
 using Belrotor.PcPos.Core.Models.Configurations;

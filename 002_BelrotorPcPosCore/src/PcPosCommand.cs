@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using log4net;
 using Newtonsoft.Json;
+using Belrotor.PcPos.Core.Common;
 
 namespace Belrotor.PcPos.Core
 {
@@ -234,7 +235,7 @@ namespace Belrotor.PcPos.Core
                             Amount = SaleDetailes.Amount,
                             ApprovalCode = string.Empty,
                             CardNo = string.Empty,
-                            Merchant = string.Empty,
+                            MerchantId = string.Empty,
                             PcPosStatusCode = (int)setup.Result.Item1,
                             ResponseCode = ((int)setup.Result.Item1).ToString(),
                             OptionalField = string.Empty,
@@ -274,7 +275,7 @@ namespace Belrotor.PcPos.Core
                             Amount = SaleDetailes.Amount,
                             ApprovalCode = string.Empty,
                             CardNo = string.Empty,
-                            Merchant = string.Empty,
+                            MerchantId = string.Empty,
                             PcPosStatusCode = (int)resp.Result.Item1,
                             TransactionDate = Utility.GetPersianPcDate(),
                             TransactionTime = Utility.GetPersianPcTime(),
@@ -302,7 +303,7 @@ namespace Belrotor.PcPos.Core
                             Amount = SaleDetailes.Amount,
                             ApprovalCode = string.Empty,
                             CardNo = string.Empty,
-                            Merchant = string.Empty,
+                            MerchantId = string.Empty,
                             PcPosStatusCode = (int)rec.Result.Item1,
                             ResponseCode = ((int)rec.Result.Item1).ToString(),
                             OptionalField = string.Empty,

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Linq;
 using Belrotor.PcPos.Core.Common;
 using Belrotor.PcPos.Core.Jobs;
 

@@ -10,6 +10,7 @@ using System.IO.Ports;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
+using Belrotor.PcPos.Core.Common;
 
 
 namespace Belrotor.PcPos.Core
@@ -18,7 +19,7 @@ public class PcPosMessage : IDisposable
 {
     static Dictionary<string, SafeSerialPort> SerialPorts = new Dictionary<string, SafeSerialPort>();
 
-    public SafeSerialPort SerialComm { get; set; }
+    internal SafeSerialPort SerialComm { get; set; }
     private TcpClient Connection = null;
 	public String PosSerialNo;
 	public FrameVersion PcPosMessageVersion;

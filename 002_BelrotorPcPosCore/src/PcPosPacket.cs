@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Belrotor.PcPos.Core.Common;
 
 namespace Belrotor.PcPos.Core
 {
@@ -384,9 +385,9 @@ namespace Belrotor.PcPos.Core
                     // The 8 characters are copied as 16 raw bytes and handed on as an Int16 array
                     // for the date conversion.
                     Array.Copy(response, pos * 2, dataByte, 0, 16);
-                    Tuple<string, string> persianTimeObj = Utility.GetPersianPosDate(Utility.ByteArrayToInt16Array(dataByte));
-                    result.TransactionDate = persianTimeObj.Item1;
-                    result.TransactionTime = persianTimeObj.Item2;
+                    var persianTimeObj = Utility.GetPersianPosDate(Utility.ByteArrayToInt16Array(dataByte));
+                    result.TransactionDate = persianTimeObj.Date;
+                    result.TransactionTime = persianTimeObj.Time;
                 }
                 pos += 8;
                 result.Rrn = new string(chars.GetRange(pos, 13).ToArray()).TrimEnd('\0');
@@ -395,7 +396,7 @@ namespace Belrotor.PcPos.Core
                 pos += 7;
                 result.TerminalId = new string(chars.GetRange(pos, 9).ToArray()).TrimEnd('\0');
                 pos += 9;
-                result.Merchant = new string(chars.GetRange(pos, 16).ToArray()).TrimEnd('\0');
+                result.MerchantId = new string(chars.GetRange(pos, 16).ToArray()).TrimEnd('\0');
                 pos += 16;
                 result.OptionalField = new string(chars.GetRange(pos, 30).ToArray()).TrimEnd('\0');
                 pos += 30;

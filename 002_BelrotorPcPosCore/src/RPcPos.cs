@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.XPath;
+using Belrotor.PcPos.Core.Common;
 
-namespace Belrotor.PcPos.Core
+namespace Belrotor.PcPos.Core.RPcPos
 {
     /// <summary>
     /// Holds modem connection settings and per-scenario transaction rules, with lookups that log

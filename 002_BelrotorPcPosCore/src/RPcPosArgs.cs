@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using Belrotor.PcPos.Core.Common;
 
 namespace Belrotor.PcPos.Core
 {

@@ -201,5 +201,9 @@ namespace Belrotor.PcPos.Core
 
     internal override void CheckConfigPolicy() {
     }
+
+    internal override PosReportResult DeSerializeExtraData(byte[] buffer, string orderId, PosReportResult result) {
+      throw new NotSupportedException();
+    }
   }
 }

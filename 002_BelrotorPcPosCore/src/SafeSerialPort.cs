@@ -3,6 +3,7 @@ using System.IO.Ports;
 using System.Threading;
 using System.IO;
 using Belrotor.PcPos.Core;
+using Belrotor.PcPos.Core.Common;
 namespace Belrotor.PcPos.Core
 {
     internal class SafeSerialPort : SerialPort

@@ -5,9 +5,8 @@ using System.Linq;
 using System.Resources;
 using System.Text;
 using System.Text.RegularExpressions;
-using Belrotor.Newtonsoft.Json;
+using Newtonsoft.Json;
 using Belrotor.PcPos.Core.Common;
-using Belrotor.PcPos.Core.Cryption;
 using Belrotor.PcPos.Core.MessageEngine;
 using Belrotor.PcPos.Core.Models.Configurations;
 
@@ -365,7 +364,7 @@ namespace Belrotor.PcPos.Core
         /// row number on this terminal and acquirer, then builds the string through the index path.
         /// </summary>
         internal Transaction SetMultiAccount(string terminalId, string merchantId,
-            List<MultiAccountPosDividerEx> multiAccountValueEx, MultiAccountMode multiAccountMode)
+            List<MultiAccountPosDividerEx> multiAccountValueEx, MultiAccountMode multiAccountMode, out int gatewayErrorCode)
         {
             try
             {
@@ -397,6 +396,7 @@ namespace Belrotor.PcPos.Core
                     });
                 var getRowNoResponse = Utility.RequestPcPosWebService<BelrotorWebResponse>(PcPosBusiness.URL,
                     getRowNoRequest);
+                gatewayErrorCode = getRowNoResponse.ErrorCode;
 
                 // Response rows are paired with the inputs by position, so the service must return
                 // them in request order. If it returns fewer rows, the extra inputs are dropped.

@@ -58,7 +58,7 @@ namespace Belrotor.PcPos.Core
                         throw new InvalidCastException();
                     
                     if (tmpVal > 15)
-                        throw new MaximumValueException("Maximum value exception occured, the max value is 15.");
+                        throw new MaximumValueException("Maximum value exception occured, the max value is 15.", BelrotorErrorCodes.TransactionReportCount);
                     
                     // Negative numbers are stored as "00" rather than rejected.
                     if (tmpVal < 0)

@@ -1,5 +1,5 @@
 using System;
-using Belrotor.log4net;
+using log4net;
 using Belrotor.PcPos.WcfService;
 
 namespace Belrotor.PcPos.WinService

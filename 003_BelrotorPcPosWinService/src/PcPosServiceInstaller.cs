@@ -12,7 +12,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel.Configuration;
 using System.ServiceProcess;
 using System.Threading;
-using Belrotor.log4net;
+using log4net;
 using Configuration = System.Configuration.Configuration;
 
 namespace Belrotor.PcPos.WinService

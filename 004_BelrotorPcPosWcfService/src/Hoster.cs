@@ -9,7 +9,7 @@ using System.ServiceModel.Configuration;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.Threading;
-using Belrotor.log4net;
+using log4net;
 using Belrotor.PcPos.WcfService.Crypto;
 using System.ServiceModel.Web;
 using System.ServiceModel.Dispatcher;

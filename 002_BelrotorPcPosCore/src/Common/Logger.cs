@@ -1,5 +1,5 @@
 namespace Belrotor.PcPos.Core.Common {
-    using Belrotor.log4net;
+    using log4net;
     using System;
     using System.Reflection;
 
@@ -8,13 +8,13 @@ namespace Belrotor.PcPos.Core.Common {
     /// field is null.
     /// </summary>
     public static class Logger {
-        private static readonly Belrotor.log4net.ILog log;
+        private static readonly log4net.ILog log;
 
         static Logger() {
             try {
                 // Inside this static constructor GetCurrentMethod().DeclaringType is Logger
                 // itself, so the log4net logger is named after this class.
-                Logger.log = Belrotor.log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+                Logger.log = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
             } catch (Exception ex) {
                 // The field is still null at this point, so this call writes nothing and type
                 // initialization finishes without a logger.
@@ -26,7 +26,7 @@ namespace Belrotor.PcPos.Core.Common {
             try {
                 // Reading the field into a local keeps the null check and the write on the same
                 // reference.
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Debug(message);
                 }
@@ -37,7 +37,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Debug(object message, Exception ex) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Debug(message, ex);
                 }
@@ -51,7 +51,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Error(object message) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Error(message);
                 }
@@ -63,7 +63,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Error(object message, Exception ex) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Error(message, ex);
                 }
@@ -74,7 +74,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Fatal(object message) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Fatal(message);
                 }
@@ -85,7 +85,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Fatal(object message, Exception ex) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Fatal(message, ex);
                 }
@@ -96,7 +96,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Info(object message) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Info(message);
                 }
@@ -107,7 +107,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Info(object message, Exception ex) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Info(message, ex);
                 }
@@ -118,7 +118,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Warn(object message) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Warn(message);
                 }
@@ -129,7 +129,7 @@ namespace Belrotor.PcPos.Core.Common {
 
         public static void Warn(object message, Exception ex) {
             try {
-                Belrotor.log4net.ILog log = Logger.log;
+                log4net.ILog log = Logger.log;
                 if(log != null) {
                     log.Warn(message, ex);
                 }

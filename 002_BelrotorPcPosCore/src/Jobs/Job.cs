@@ -110,7 +110,7 @@ namespace Belrotor.PcPos.Core.Jobs
         public virtual void ContinueWith<T>(Func<T> action,
         JobCancellationTokenSource token = null, object state = null)
         {
-            var job = new Job<T>(action, token, state);
+            var job = new Job(() => action(), token, state);
             Jobs.Add(job);
         }
 
@@ -319,7 +319,7 @@ namespace Belrotor.PcPos.Core.Jobs
             return !IsCanceled;
         }
 
-        public static Job Run(Action action, string name, JobCancellationTokenSource token = null,
+        public static Core.Job Run(Action action, string name, JobCancellationTokenSource token = null,
             object state = null)
         {
             Logger.Debug("ADD new TASk  " + name);

@@ -1,5 +1,4 @@
 using Belrotor.PcPos.Core.Common;
-using Belrotor.PcPos.Core.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
