@@ -122,7 +122,7 @@ namespace Belrotor.PcPos.Core
                                 // starts after that frame's ETX and LRC.
                                 if (indexOfEtx > 0)
                                 {
-                                    int indexOfEot = byteArray.IndexOf(ByteSign.EOT);
+                                    int indexOfEot = byteArray.IndexOf(ByteSign.EOT, indexOfEtx + FramePduLen.Lrc + FramePduLen.Footer);
                                     if (indexOfEot > 0)
                                     {
                                         var serializedData = byteArray.GetRange(indexOfEtx + FramePduLen.Lrc + FramePduLen.Footer, indexOfEot - indexOfEtx - FramePduLen.Footer).ToArray();

@@ -160,7 +160,7 @@ namespace Belrotor.PcPos.Core
                     // A value starting with a null character means no card. The rest shows six,
                     // "******", four: "1234567890123456" gives "123456******3456". Fewer than six
                     // characters throws, which is logged and rethrown.
-                    if (_pan.StartsWith("\0"))
+                    if (_pan.StartsWith("\0", StringComparison.Ordinal))
                         return string.Empty;
                     return _pan.Substring(0, 6) + "******" + _pan.Substring(_pan.Length - 4, 4);
                 }

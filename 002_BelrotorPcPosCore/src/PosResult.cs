@@ -90,7 +90,7 @@ namespace Belrotor.PcPos.Core
                     if (string.IsNullOrEmpty(_pan))
                         return string.Empty;
                     // A value starting with a null character means no card.
-                    if (_pan.StartsWith("\0"))
+                    if (_pan.StartsWith("\0", StringComparison.Ordinal))
                         return string.Empty;
                     // Shows six, "******", four: "1234567890123456" gives "123456******3456".
                     // Fewer than six characters throws, which is logged and rethrown.

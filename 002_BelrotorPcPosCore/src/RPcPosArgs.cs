@@ -193,7 +193,7 @@ namespace Belrotor.PcPos.Core
                 {
                     // A value starting with a NUL character means no card and gives an empty
                     // string.
-                    if (String.IsNullOrEmpty(_pan) || _pan.StartsWith("\0"))
+                    if (String.IsNullOrEmpty(_pan) || _pan.StartsWith("\0", StringComparison.Ordinal))
                         return String.Empty;
                     // Keeps the first six and last four digits; a value shorter than six
                     // characters throws here and is rethrown.

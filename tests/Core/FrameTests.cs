@@ -43,6 +43,19 @@ namespace Belrotor.PcPos.Tests.Core
         }
 
         [Fact]
+        public void A_RES_frame_whose_LRC_is_the_EOT_byte_is_read_as_a_plain_answer()
+        {
+            // The last character is chosen so that the frame's LRC comes out as 0x04.
+            var frame = ScriptedModem.Frame(PacketType.RES, DeviceAnswer + "[");
+            Assert.Equal(0x04, frame[frame.Length - 1]);
+
+            var device = new DeviceInfo(new ScriptedModem(), "5.1").Analyze(frame, "", out var status);
+
+            Assert.Equal((int)PcPosResultCodes.ResultIsReady, status);
+            Assert.Equal("12345678", device.TerminalId);
+        }
+
+        [Fact]
         public void A_request_frame_built_by_the_message_classes_passes_the_frame_checks()
         {
             var request = new NonTransactionMessage();

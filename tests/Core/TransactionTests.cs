@@ -50,6 +50,18 @@ namespace Belrotor.PcPos.Tests.Core
             Assert.Contains("00242", request);
         }
 
+        [Fact]
+        public void A_request_the_terminal_answers_with_NAK_ends_as_a_bad_packet()
+        {
+            var modem = new ScriptedModem(ScriptedModem.Frame(PacketType.ACK), ScriptedModem.Frame(PacketType.NAK));
+            var transaction = new Transaction(modem, "5.1").SetAmount(25000).SetSaleId("", ProcessingCode.Normal);
+
+            var result = transaction.Perform("", "42");
+
+            Assert.Equal((int)PcPosResultCodes.BadPacket, result.PcPosStatusCode);
+            Assert.Equal("25000", result.Amount);
+        }
+
         [Theory]
         [InlineData(999, typeof(MinimumValueException))]
         [InlineData(1000000000000, typeof(MaximumValueException))]

@@ -72,7 +72,7 @@ namespace Belrotor.PcPos.WcfService.Response
                 {
                     // A value starting with NUL is an empty buffer slot from the terminal, so no
                     // masked digits are produced for it.
-                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith("\0"))
+                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith("\0", StringComparison.Ordinal))
                         return string.Empty;
 
                     // Keeps the first six and last four digits, e.g. a 16-digit "6037991234567890"
