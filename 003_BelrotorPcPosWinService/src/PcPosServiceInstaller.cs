@@ -302,7 +302,7 @@ namespace Belrotor.PcPos.WinService
             }
 
             X509Certificate2 cert = null;
-            if (SslHelper.IsCertificateExist(SslHelper.DistinguishedName, SslHelper.FriendlyName, ref cert))
+            if (SslHelper.IsCertificateExist(SslHelper.DistinguishedName, SslHelper.FriendlyName, out cert))
             {
                 // Spaces are stripped from the thumbprint; the certificate is removed from My and
                 // Root only when no port is still bound to it.
@@ -329,7 +329,7 @@ namespace Belrotor.PcPos.WinService
             {
                 var service = serviceModel.Services.Services["Belrotor.PcPos.WcfService.BelrotorPcPos"];
                 X509Certificate2 cert = null;
-                if (SslHelper.IsCertificateExist(SslHelper.DistinguishedName, SslHelper.FriendlyName, ref cert))
+                if (SslHelper.IsCertificateExist(SslHelper.DistinguishedName, SslHelper.FriendlyName, out cert))
                 {
                     SslHelper.FindRegisteredCertByThumbprint(cert.Thumbprint.Replace(" ", ""))
                         .ForEach(p =>

@@ -19,6 +19,7 @@ using Belrotor.PcPos.Core.Common;
 using Belrotor.PcPos.Core.Jobs;
 using Belrotor.PcPos.Core.Properties;
 using Belrotor.PcPos.WcfService.Config;
+using Action = System.Action;
 
 namespace Belrotor.PcPos.WcfService
 {
@@ -994,7 +995,7 @@ namespace Belrotor.PcPos.WcfService
                 pcPos.SetAdvertisement(pInputData.AdvertisementData);
                 pcPos.SetThirdPartyAppCode(pInputData.AppCode);
 
-                return new Response.TransactionResponse(pcPos.SyncIdentifiedInquiryTransaction());
+                return new Response.TransactionResponse(pcPos.SyncInquiriedIdentifiedTransaction());
             }
             catch (Exception e)
             {
@@ -1062,7 +1063,7 @@ namespace Belrotor.PcPos.WcfService
                 pcPos.SetAdvertisement(pInputData.AdvertisementData);
                 pcPos.SetThirdPartyAppCode(pInputData.AppCode);
 
-                return new Response.TransactionResponse(pcPos.SyncGovernmentIdentifiedInquiryTransaction());
+                return new Response.TransactionResponse(pcPos.SyncGovernmentInquiriedIdentifiedTransaction());
             }
             catch (Exception e)
             {
@@ -1273,7 +1274,7 @@ namespace Belrotor.PcPos.WcfService
 
                 pcPos.Amount = inputData.Amount;
 
-                return new Response.TransactionResponse(pcPos.SyncCommodityBasket());
+                return new Response.TransactionResponse(pcPos.SyncFoodSafety());
             }
             catch (Exception e)
             {

@@ -54,13 +54,15 @@ namespace Belrotor.PcPos.WcfService
         #region ServiceHost_Closed
         private static void ServiceHost_Closed(object sender, EventArgs e)
         {
-            // When running without a console, a requested restart starts hosting again right away
-            // and nothing is printed.
+            // When running without a console, a requested restart starts hosting again a second
+            // later, once StopHosting has let go of the closed host, and nothing is printed. The
+            // flag is cleared at once, as the host may report Closed more than once.
             if (!Environment.UserInteractive)
             {
                 if (isRestartRequested)
                 {
-                    Hoster.StartHosting();
+                    isRestartRequested = false;
+                    timer = new Timer(objS => Hoster.StartHosting(), null, 1000, -1);
                 }
                 return;
             }
@@ -113,9 +115,10 @@ namespace Belrotor.PcPos.WcfService
         public static void Restart()
         {
             // The flag must be set before StopHosting, because closing the host raises Closed, and
-            // that handler reads it.
+            // that handler reads it. The host is stopped half a second later, so that the request
+            // asking for the restart is answered first.
             isRestartRequested = true;
-            StopHosting();
+            timer = new Timer(objS => StopHosting(), null, 500, -1);
         }
         #endregion
         #region StopHosting
@@ -176,6 +179,13 @@ namespace Belrotor.PcPos.WcfService
                     if (!ep.Behaviors.Contains(new EnableCrossOriginResourceSharingBehavior()))
                     {
                         ep.Behaviors.Add(new EnableCrossOriginResourceSharingBehavior());
+                    }
+
+                    // Bodies a browser sends as text or form data are read as JSON too.
+                    var webBinding = ep.Binding as WebHttpBinding;
+                    if (webBinding != null)
+                    {
+                        webBinding.ContentTypeMapper = new RawContentTypeMapper();
                     }
                 }
                 serviceHost.Open();

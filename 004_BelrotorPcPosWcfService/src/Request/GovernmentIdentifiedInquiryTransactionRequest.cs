@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.ServiceModel;
-using Belrotor.PcPos.WcfService.Validation;
 
 namespace Belrotor.PcPos.WcfService.Request
 {
+    [DataContract]
     public class GovernmentIdentifiedInquiryTransactionRequest : BaseTransactionRequest
     {
         [DataMember]

@@ -3,6 +3,7 @@ using System.Runtime.Serialization;
 
 namespace Belrotor.PcPos.WcfService.Request
 {
+    [DataContract]
     public class GovernmentInquiriedIdentifiedTransactionRequest : BaseTransactionRequest
     {
         [DataMember]

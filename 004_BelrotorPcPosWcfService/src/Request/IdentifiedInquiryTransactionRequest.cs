@@ -1,9 +1,9 @@
-using Belrotor.PcPos.WcfService.Validation;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 
 namespace Belrotor.PcPos.WcfService.Request
 {
+    [DataContract]
     public class IdentifiedInquiryTransactionRequest : BaseTransactionRequest
     {
         /// <summary>

@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 
 namespace Belrotor.PcPos.WcfService.Request
 {
+    [DataContract]
     public class InquiriedIdentifiedTransactionRequest : BaseTransactionRequest
     {
         /// <summary>

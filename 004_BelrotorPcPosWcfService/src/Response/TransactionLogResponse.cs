@@ -40,7 +40,7 @@ namespace Belrotor.PcPos.WcfService.Response
             }
             catch (Exception ex)
             {
-                Core.Logger.Error(ex);
+                Core.Common.Logger.Error(ex);
                 throw;
             }
         }
@@ -82,7 +82,7 @@ namespace Belrotor.PcPos.WcfService.Response
                 }
                 catch (Exception ex)
                 {
-                    Core.Logger.Error(ex);
+                    Core.Common.Logger.Error(ex);
                     throw;
                 }
             }
@@ -99,7 +99,7 @@ namespace Belrotor.PcPos.WcfService.Response
         {
             get
             {
-                return Common.GetResponseCodeMessage(ResponseCode);
+                return Core.Common.Utility.GetResponseCodeMessage(ResponseCode);
             }
             // Empty setter lets the serializer write the derived message back without error; the
             // text always comes from ResponseCode.

@@ -15,7 +15,7 @@ namespace Belrotor.PcPos.WcfService.Response
         {
             get
             {
-                return Common.ErrorMessage(PcPosStatusCode);
+                return Core.Common.Utility.ErrorMessage(PcPosStatusCode);
             }
             // Empty setter only satisfies the serializer; the message is always computed from
             // PcPosStatusCode.

@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace Belrotor.PcPos.WcfService.Request
+{
+    [DataContract]
+    public class SearchRequest : BaseTransactionRequest
+    {
+        [DataMember]
+        public string ParamOrderId { get; set; }
+    }
+}
