@@ -3,7 +3,7 @@
 // TCP on 127.0.0.1, answers each request from what the request carried, keeps the transactions it
 // answered for reports and searches, and can announce itself over UDP as terminals do.
 //
-//   mono TerminalStandIn.exe <port> <terminalId> <merchantId> <merchantName> <serialNo> [announcePort]
+//   mono TerminalStandIn.exe <port> <terminalId> <merchantId> <merchantName> <serialNo> [announcePort [answerDelay]]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,6 +52,10 @@ namespace Belrotor.PcPos.Stubs
         public static void Main(string[] args)
         {
             var terminal = new TerminalStandIn(int.Parse(args[0]), args[1], args[2], args[3], args[4]);
+            if (args.Length > 6)
+            {
+                terminal.AnswerDelay = int.Parse(args[6]);
+            }
             terminal.Start();
             if (args.Length > 5)
             {
@@ -264,7 +268,7 @@ namespace Belrotor.PcPos.Stubs
 
         private class Record
         {
-            public string Amount, OrderId, TransactionNo, Date, Time, Card, Rrn, ResponseCode;
+            public string Type, Amount, OrderId, TransactionNo, Date, Time, Card, Rrn, ResponseCode;
         }
 
         /// <summary>The answer to a request, null for one the terminal can't read.</summary>
@@ -297,12 +301,12 @@ namespace Belrotor.PcPos.Stubs
                     var device = string.Join(":", "BELROTOR", MerchantName, "127.0.0.1", Port.ToString(), TerminalId, MerchantId, "StandIn");
                     return Encoding.UTF8.GetBytes("0006" + Encoding.UTF8.GetByteCount(device).ToString("000") + device);
                 case "0007":
-                    var commodity = Answered(text.Substring(7, 12), Tlvs(text, 19).FirstOrDefault() ?? "");
+                    var commodity = Answered("07", text.Substring(7, 12), Tlvs(text, 19).FirstOrDefault() ?? "");
                     return Encoding.ASCII.GetBytes("0008000" + commodity.ResponseCode + commodity.Amount.PadLeft(12, '0') + CardNo + "000000"
                         + commodity.TransactionNo + commodity.Rrn + "123456" + TerminalId.PadLeft(8) + MerchantId.PadLeft(15)
                         + commodity.Date + commodity.Time);
                 case "0009":
-                    var food = Answered(text.Substring(7, 12), "");
+                    var food = Answered("09", text.Substring(7, 12), "");
                     return Encoding.Unicode.GetBytes("0010000" + food.ResponseCode + food.Amount.PadLeft(12, '0') + CardNo + "000000"
                         + food.TransactionNo + food.Rrn + "123456" + TerminalId.PadLeft(8) + MerchantId.PadLeft(15)
                         + PersianDate(DateTime.ParseExact(food.Date + food.Time, "yyyyMMddHHmmss", CultureInfo.InvariantCulture)));
@@ -350,7 +354,7 @@ namespace Belrotor.PcPos.Stubs
                 }
                 index += length;
             }
-            var record = Answered(amount, orderId);
+            var record = Answered("00", amount, orderId);
             var answer = new StringBuilder();
             answer.Append(record.ResponseCode.PadRight(4, '\0'));
             answer.Append(amount.PadRight(13, '\0'));
@@ -367,7 +371,11 @@ namespace Belrotor.PcPos.Stubs
             return Encoding.Unicode.GetBytes(answer.ToString());
         }
 
-        private Record Answered(string amount, string orderId)
+        /// <summary>
+        /// Keeps an answered transaction; its type is "00" for a sale, or the last two digits of
+        /// the basket request's function code.
+        /// </summary>
+        private Record Answered(string type, string amount, string orderId)
         {
             lock (_answered)
             {
@@ -375,6 +383,7 @@ namespace Belrotor.PcPos.Stubs
                 var number = ++_transactionNo;
                 var record = new Record
                 {
+                    Type = type,
                     Amount = amount.TrimStart('0'),
                     OrderId = orderId,
                     TransactionNo = number.ToString("000000"),
@@ -419,7 +428,7 @@ namespace Belrotor.PcPos.Stubs
             var rows = new StringBuilder();
             foreach (var r in records)
             {
-                var row = "00" + r.Amount.PadLeft(12, '0') + r.TransactionNo + r.Date + r.Time + r.Card + r.Rrn + r.ResponseCode
+                var row = r.Type + r.Amount.PadLeft(12, '0') + r.TransactionNo + r.Date + r.Time + r.Card + r.Rrn + r.ResponseCode
                           + (withOrderId ? r.OrderId.Length.ToString("00") + r.OrderId : "")
                           + (withCard ? CardNo.PadRight(16) + TerminalId.PadLeft(8) + MerchantId.PadLeft(15) : "");
                 if (rows.Length + row.Length + 7 > 999)

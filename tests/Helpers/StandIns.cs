@@ -43,8 +43,11 @@ namespace Belrotor.PcPos.Tests.Helpers
         }
     }
 
+    /// <summary>
+    /// The stand-ins and the started program, shared by every test that talks to a terminal.
+    /// </summary>
     [CollectionDefinition("StandIns")]
-    public class StandInsCollection : ICollectionFixture<StandIns>
+    public class StandInsCollection : ICollectionFixture<StandIns>, ICollectionFixture<ProgramHost>
     {
     }
 }
