@@ -117,8 +117,8 @@ namespace PcPosActivex
 
         public string Ip
         {
-            get { return _pcPos.Ip; }
-            set { _pcPos.Ip = value; }
+            get { return _pcPos.IP; }
+            set { _pcPos.IP = value; }
         }
 
         public int Port

@@ -18,7 +18,7 @@ namespace Belrotor.PcPos.Core {
                 var rule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                                 FileSystemRights.FullControl, AccessControlType.Allow);
                 if (!string.IsNullOrEmpty(targetDir) && Directory.Exists(targetDir)) {
-                    foreach (var file in Directory.GetFiles(targetDir, "sadadconfig*", SearchOption.AllDirectories)) {
+                    foreach (var file in Directory.GetFiles(targetDir, "BelrotorConfig*", SearchOption.AllDirectories)) {
                         var accessControl = File.GetAccessControl(file);
                         accessControl.AddAccessRule(rule);
                         File.SetAccessControl(file, accessControl);

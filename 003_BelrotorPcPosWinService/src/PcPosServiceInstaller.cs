@@ -403,7 +403,7 @@ namespace Belrotor.PcPos.WinService
         /// carry no trailing slash.
         /// </summary>
         private readonly string primaryHttpAddress = "http://localhost:8050";
-        private readonly string primaryHttpsAddress = "http://localhost:8051";
+        private readonly string primaryHttpsAddress = "https://localhost:8051";
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(PcPosServiceInstaller));
     }

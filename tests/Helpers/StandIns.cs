@@ -17,7 +17,7 @@ namespace Belrotor.PcPos.Tests.Helpers
         {
             Terminal = new TerminalStandIn(TerminalPort, "12345678", "123456789012345", "Shop", "SN0123456789ABCDEF");
             Terminal.Start();
-            WebService = new WebServiceStandIn(8060, "accounts.txt");
+            WebService = new WebServiceStandIn(8060, System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.txt"));
             WebService.Start();
         }
 
