@@ -90,14 +90,14 @@ namespace Belrotor.PcPos.Tests.Helpers
         /// <summary>
         /// The status code and the JSON body of a request.
         /// </summary>
-        public static Tuple<int, JToken> Send(string method, string path, string json)
+        public static Tuple<int, JToken> Send(string method, string path, string json, string contentType = "application/json")
         {
             var request = (HttpWebRequest)WebRequest.Create(Address + path);
             request.Method = method;
             request.Timeout = 60000;
             if (json != null)
             {
-                request.ContentType = "application/json";
+                request.ContentType = contentType;
                 var body = Encoding.UTF8.GetBytes(json);
                 using (var stream = request.GetRequestStream())
                 {

@@ -28,10 +28,13 @@ namespace Belrotor.PcPos.Tests.Service
             return ProgramHost.Post(path, "{" + Lan + "," + fields + "}");
         }
 
+        /// <summary>
+        /// Sent as text/plain, the way a browser page posts without a preflight.
+        /// </summary>
         [Fact]
         public void DeviceInfo_reports_the_terminal()
         {
-            var device = ProgramHost.Post("api/DeviceInfo", "{" + Lan + "}");
+            var device = ProgramHost.Send("POST", "api/DeviceInfo", "{" + Lan + "}", "text/plain").Item2;
 
             Assert.Equal("BELROTOR", (string)device["Header"]);
             Assert.Equal("12345678", (string)device["TerminalId"]);
