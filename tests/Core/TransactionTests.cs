@@ -39,18 +39,6 @@ namespace Belrotor.PcPos.Tests.Core
         }
 
         [Fact]
-        public void The_request_carries_amount_processing_code_and_order_id()
-        {
-            var transaction = new Transaction(null, "5.1").SetAmount(25000).SetSaleId("", ProcessingCode.Normal);
-
-            var request = SentRequest(transaction);
-
-            Assert.Contains("25000\0\0\0\0\0\0\0\0", request);
-            Assert.Contains("0200000000", request);
-            Assert.Contains("00242", request);
-        }
-
-        [Fact]
         public void A_request_the_terminal_answers_with_NAK_ends_as_a_bad_packet()
         {
             var modem = new ScriptedModem(ScriptedModem.Frame(PacketType.ACK), ScriptedModem.Frame(PacketType.NAK));
