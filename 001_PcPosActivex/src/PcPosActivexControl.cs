@@ -289,8 +289,6 @@ namespace PcPosActivex
             catch (Exception ex)
             {
                 Utility.LogPcPos(ex);
-                var ret = new PcPosCardInfo(e);
-                OnCardInfoResultEvent?.Invoke(ret);
             }
         }
 
@@ -872,6 +870,7 @@ namespace PcPosActivex
             catch (Exception ex)
             {
                 Utility.LogPcPos(ex);
+                throw;
             }
         }
 
@@ -1109,17 +1108,20 @@ namespace PcPosActivex
 
         public int GetInterfaceSafetyOptions(ref Guid riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
-            // cast as int due to https://support.microsoft.com/en-us/kb/2498371
-            var objSafetyFlags = (int)ObjectSafetyOptions.InterfacesafeForUntrustedCaller | (int)ObjectSafetyOptions.InterfacesafeForUntrustedData;
-            pdwSupportedOptions = objSafetyFlags;
-            pdwEnabledOptions = objSafetyFlags;
+            // The control starts payments and reads cards, so it claims no safety for untrusted
+            // callers or data: a page may script it only where the browser's zone settings allow
+            // controls not marked safe, or the user agrees.
+            pdwSupportedOptions = 0;
+            pdwEnabledOptions = 0;
             return 0;
         }
 
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask, int dwEnabledOptions)
         {
-            // Implementation not required.
-            return 0;
+            // cast as int due to https://support.microsoft.com/en-us/kb/2498371
+            var objSafetyFlags = (int)ObjectSafetyOptions.InterfacesafeForUntrustedCaller | (int)ObjectSafetyOptions.InterfacesafeForUntrustedData;
+            // A request to be marked safe is refused with E_FAIL.
+            return (dwOptionSetMask & dwEnabledOptions & objSafetyFlags) == 0 ? 0 : unchecked((int)0x80004005);
         }
 
         #endregion

@@ -16,7 +16,7 @@ namespace Belrotor.PcPos.Core {
             try {
                 var targetDir = Context.Parameters["targetdir"];
                 var rule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                FileSystemRights.FullControl, AccessControlType.Allow);
+                                FileSystemRights.Read, AccessControlType.Allow);
                 if (!string.IsNullOrEmpty(targetDir) && Directory.Exists(targetDir)) {
                     foreach (var file in Directory.GetFiles(targetDir, "BelrotorConfig*", SearchOption.AllDirectories)) {
                         var accessControl = File.GetAccessControl(file);

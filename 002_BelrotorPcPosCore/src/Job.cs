@@ -83,9 +83,8 @@ namespace Belrotor.PcPos.Core
 
         public virtual WaitHandle AsyncWaitHandle
         {
-            // This is the token's event, not JobWaitEvent, so it is signalled on cancellation, not
-            // on completion.
-            get { return Token.Token.WaitHandle; }
+            // JobWaitEvent, which is signalled on completion and on cancellation.
+            get { return JobWaitEvent; }
         }
 
         public virtual bool CompletedSynchronously
@@ -198,14 +197,16 @@ namespace Belrotor.PcPos.Core
         {
             Job job = new Job(action, token, state);
 
-            Jobs.Add(job);
+            lock (this.LockObject)
+                Jobs.Add(job);
         }
 
         public virtual void ContinueWith<T>(Func<T> action, JobCancellationTokenSource token = null, object state = null)
         {
             Job<T> job = new Job<T>(action, token, state);
 
-            Jobs.Add(job);
+            lock (this.LockObject)
+                Jobs.Add(job);
         }
 
         /// <summary>
@@ -305,9 +306,8 @@ namespace Belrotor.PcPos.Core
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
-            // A handler is added to the caller's token on every call and is never removed, so
-            // repeated waits build up handlers.
-            token.Canceled += () =>
+            // A handler is added to the caller's token for this wait and removed when it ends.
+            Action onCanceled = () =>
                 {
                     lock (this.LockObject)
                     {
@@ -315,8 +315,10 @@ namespace Belrotor.PcPos.Core
                         this.JobWaitEvent.Set();
                     }
                 };
+            token.Canceled += onCanceled;
 
             var result = this.JobWaitEvent.WaitOne(millisecondsTimeout);
+            token.Canceled -= onCanceled;
             var resultval = false;
             lock (this.LockObject)
             {
@@ -357,7 +359,7 @@ namespace Belrotor.PcPos.Core
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
-            token.Canceled += () =>
+            Action onCanceled = () =>
                 {
                     lock (this.LockObject)
                     {
@@ -365,8 +367,10 @@ namespace Belrotor.PcPos.Core
                         this.JobWaitEvent.Set();
                     }
                 };
+            token.Canceled += onCanceled;
 
             var result = this.JobWaitEvent.WaitOne();
+            token.Canceled -= onCanceled;
             var resultval = false;
 
             lock (this.LockObject)
@@ -403,18 +407,15 @@ namespace Belrotor.PcPos.Core
 
         public virtual bool Wait(TimeSpan timeout)
         {
-            // The event is reset before waiting. A job that has already completed will not signal
-            // again, so this waits the full timeout and then returns IsCompleted.
-            JobWaitEvent.Reset();
-
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
+            // A job that has already completed returns at once. A faulted job returns false, as
+            // with the other waits; the else branch always returns false.
             JobWaitEvent.WaitOne(timeout);
 
-            // The else branch always returns false.
             if (!IsCanceled)
-                return IsCompleted;
+                return IsCompleted && !IsFaulted;
             else
                 return !IsCanceled;
         }

@@ -11,14 +11,17 @@ namespace Belrotor.PcPos.Core
     {
         protected internal event Action Canceled;
 
+        private Timer cancelTimer;
+
         /// <summary>
         /// Cancels first, so subscribers are notified before the token and its event are released.
+        /// A second call finds no token and does nothing more.
         /// </summary>
         public virtual void Dispose()
         {
             Cancel();
 
-            Token.Dispose();
+            Token?.Dispose();
             Token = null;
 
             GC.SuppressFinalize(this);
@@ -54,8 +57,9 @@ namespace Belrotor.PcPos.Core
 
             // After the token is disposed, the flag is still set, but the event is not signalled
             // and no subscribers are notified.
-            if (!Token.IsDisposed)
+            if (Token != null && !Token.IsDisposed)
             {
+                Token.IsCancellationRequested = true;
                 Token.ResetEvent.Set();
 
                 if (Canceled != null)
@@ -65,12 +69,10 @@ namespace Belrotor.PcPos.Core
 
         public virtual void CancelAfter(int millisecondsDelay)
         {
-            // The flag is set straight away, so IsCancellationRequested is true before the delay
-            // has passed. The event is signalled only when the timer fires.
-            IsCancellationRequested = true;
-            // The Timer is never stored, so it can be garbage-collected before it fires. A period
-            // of -1 makes it fire only once.
-            new Timer((state) => Cancel(), null, millisecondsDelay, -1);
+            // The flag and the event are set only when the timer fires. The Timer is kept in a
+            // field so that it is not garbage-collected before it fires. A period of -1 makes it
+            // fire only once.
+            cancelTimer = new Timer((state) => Cancel(), null, millisecondsDelay, -1);
         }
 
         public virtual void CancelAfter(TimeSpan delay)

@@ -101,8 +101,9 @@ namespace Belrotor.PcPos.Core
             string BillNo = "0";
             string Amount = "0";
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_GET_BALANCE_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, "00000000", "000000");
+            // A send that fails closes the port it opened, so the next request can open it.
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_GET_BALANCE_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, "00000000", "000000")) != 0)
+                comport.Close();
             // The request values are stored even when the send fails, so that a timeout or error
             // packet can repeat them back to the caller.
             Curr_TerminalNo = TerminalNo;
@@ -133,8 +134,8 @@ namespace Belrotor.PcPos.Core
             PCPOSEventArg pcposeventarg = new PCPOSEventArg() { TerminalNo = TerminalNo, MerchantNo = MerchantNo, BillNo = "", Amount = "", SwitchDate = "", SwitchTime = "", PosRes = "", SwitchRes = "", TraceNo = "", RefNo = "", CardNo = "", TransCode = MagicConsts.PCPOS_TRANS_TRCOD };
             SendTransResult = pcposeventarg;
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_GET_BALANCE_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, "00000000", "000000");
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_GET_BALANCE_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, "00000000", "000000")) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             Curr_BillNo = BillNo;
@@ -168,8 +169,8 @@ namespace Belrotor.PcPos.Core
         public int InquiryByBillNo(string ComportName, string TerminalNo, string MerchantNo, string BillNo, string Amount, string TransDate, int Timeout)
         {
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_FISHNO_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, "000000");
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_FISHNO_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, "000000")) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             Curr_BillNo = BillNo;
@@ -192,8 +193,8 @@ namespace Belrotor.PcPos.Core
             PCPOSEventArg pcposeventarg = new PCPOSEventArg() { TerminalNo = TerminalNo, MerchantNo = MerchantNo, BillNo = BillNo, Amount = Amount, SwitchDate = TransDate, SwitchTime = "", PosRes = "", SwitchRes = "", TraceNo = "", RefNo = "", CardNo = "", TransCode = MagicConsts.PCPOS_TRANS_TRCOD };
             SendTransResult = pcposeventarg;
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_FISHNO_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, "000000");
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_FISHNO_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, "000000")) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             Curr_BillNo = BillNo;
@@ -222,8 +223,8 @@ namespace Belrotor.PcPos.Core
         public int InquiryByRefNo(string ComportName, string TerminalNo, string MerchantNo, string RefNo, int Timeout)
         {
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_REFNO_TRCOD, TerminalNo, MerchantNo, RefNo, "0", "00000000", "000000");
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_REFNO_TRCOD, TerminalNo, MerchantNo, RefNo, "0", "00000000", "000000")) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             // No bill or amount is sent, so timeout and error packets report "0" for both.
@@ -245,8 +246,8 @@ namespace Belrotor.PcPos.Core
             PCPOSEventArg pcposeventarg = new PCPOSEventArg() { TerminalNo = TerminalNo, MerchantNo = MerchantNo, BillNo = "", Amount = "", SwitchDate = "", SwitchTime = "", PosRes = "", SwitchRes = "", TraceNo = "", RefNo = "", CardNo = "", TransCode = MagicConsts.PCPOS_TRANS_TRCOD };
             SendTransResult = pcposeventarg;
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_REFNO_TRCOD, TerminalNo, MerchantNo, RefNo, "0", "00000000", "000000");
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_QUERY_REFNO_TRCOD, TerminalNo, MerchantNo, RefNo, "0", "00000000", "000000")) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             Curr_BillNo = "0";
@@ -709,6 +710,8 @@ namespace Belrotor.PcPos.Core
                     // zeros, date, time, and the default MAC.
                     Message = MagicConsts.PCPOS_MSG_VER + TransCode + "0101" + TerminalNo.PadLeft(MagicConsts.PCPOS_TERMINAL_LEN, ' ') + MerchantNo + BillNo.Length.ToString().PadLeft(2, '0') + BillNo + Amount.PadLeft(MagicConsts.PCPOS_AMOUNT_LEN, '0') + TransDate + TransTime + MagicConsts.PCPOS_DEFAULT_MAC;
                 }
+                // Subscribed once: a handler left from an earlier send is removed first.
+                comport.DataReceived -= port_DataReceived;
                 comport.DataReceived += new SerialDataReceivedEventHandler(port_DataReceived);
                 // The length field counts the body plus 2. For example, a 100-character body is
                 // sent with "102".
@@ -734,8 +737,8 @@ namespace Belrotor.PcPos.Core
         public int SendTrans(string ComportName, string TerminalNo, string MerchantNo, string BillNo, string Amount, string TransDate, string TransTime, int Timeout)
         {
             int RetCode = OpenPort(ComportName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_TRANS_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, TransTime);
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_TRANS_TRCOD, TerminalNo, MerchantNo, BillNo, Amount, TransDate, TransTime)) != 0)
+                comport.Close();
             Curr_TerminalNo = TerminalNo;
             Curr_MerchantNo = MerchantNo;
             Curr_BillNo = BillNo;
@@ -756,8 +759,8 @@ namespace Belrotor.PcPos.Core
             PCPOSEventArg pcposeventarg = new PCPOSEventArg() { RequestId = pReqId, TerminalNo = pTerminalNo, MerchantNo = pMerchantNo, BillNo = pBillNo, Amount = pAmount, SwitchDate = pTransDate, SwitchTime = pTransTime, PosRes = "", SwitchRes = "", TraceNo = "", RefNo = "", CardNo = "", TransCode = MagicConsts.PCPOS_TRANS_TRCOD };
             pSendTransResult = pcposeventarg;
             int RetCode = OpenPort(pComPortName.Trim());
-            if (RetCode == 0)
-                RetCode = SendMsgtoPos(MagicConsts.PCPOS_TRANS_TRCOD, pTerminalNo, pMerchantNo, pBillNo, pAmount, pTransDate, pTransTime);
+            if (RetCode == 0 && (RetCode = SendMsgtoPos(MagicConsts.PCPOS_TRANS_TRCOD, pTerminalNo, pMerchantNo, pBillNo, pAmount, pTransDate, pTransTime)) != 0)
+                comport.Close();
             Curr_TerminalNo = pTerminalNo;
             Curr_MerchantNo = pMerchantNo;
             Curr_BillNo = pBillNo;
@@ -809,7 +812,7 @@ namespace Belrotor.PcPos.Core
                     BillNo = pBillNo,
                     Amount = pAmount,
                     SwitchDate = Utility.GetPersianPcDate(),
-                    SwitchTime = DateTime.Now.ToString("HH:mm:ss"),
+                    SwitchTime = DateTime.Now.ToString("HHmmss"),
                     PosRes = string.Empty,
                     SwitchRes = string.Empty,
                     TraceNo = string.Empty,

@@ -46,6 +46,7 @@ namespace Belrotor.PcPos.Core
             // and a failed read leave the current one unusable.
             if (Connection == null || Connection.Client == null || !Connection.Connected)
             {
+                Connection?.Close();
                 Connection = new TcpClient();
                 Connection.SendTimeout = Timeout;
                 Connection.ReceiveTimeout = Timeout;
@@ -89,15 +90,15 @@ namespace Belrotor.PcPos.Core
         {
             if (Connection != null && Connection.Client != null && Connection.Connected)
             {
-                // A single read of at most 2048 bytes; the whole buffer is returned even if fewer
-                // bytes came, so trailing bytes stay zero.
+                // A single read of at most 2048 bytes; the buffer is cut to the bytes that came, so
+                // a peer that closed the connection gives an empty array.
                 var buffer = new byte[2048];
                 try
                 {
                     HasTimeoutError = false;
                     var stream = Connection.GetStream();
                     stream.ReadTimeout = Timeout;
-                    stream.Read(buffer, 0, 2048);
+                    Array.Resize(ref buffer, stream.Read(buffer, 0, 2048));
                 }
                 catch (System.IO.IOException ex)
                 {
@@ -128,7 +129,7 @@ namespace Belrotor.PcPos.Core
                     stream.Flush();
                     // Unlike Receive(), this uses the caller's timeout with no 10-second minimum.
                     stream.ReadTimeout = timeout;
-                    stream.Read(buffer, 0, 2048);
+                    Array.Resize(ref buffer, stream.Read(buffer, 0, 2048));
                 }
                 catch (System.IO.IOException ex)
                 {

@@ -125,7 +125,7 @@ namespace Belrotor.PcPos.Core
                                     int indexOfEot = byteArray.IndexOf(ByteSign.EOT, indexOfEtx + FramePduLen.Lrc + FramePduLen.Footer);
                                     if (indexOfEot > 0)
                                     {
-                                        var serializedData = byteArray.GetRange(indexOfEtx + FramePduLen.Lrc + FramePduLen.Footer, indexOfEot - indexOfEtx - FramePduLen.Footer).ToArray();
+                                        var serializedData = byteArray.GetRange(indexOfEtx + FramePduLen.Lrc + FramePduLen.Footer, indexOfEot - indexOfEtx - FramePduLen.Lrc - FramePduLen.Footer).ToArray();
                                         posResult = DeSerializeExtraData(serializedData, orderId, posResult);
                                     }
                                 }

@@ -142,7 +142,7 @@ namespace Belrotor.PcPos.Core
                         {
                             P3500.SerialComm.Close();
                         }
-                        resp.Result?.Item2.Close();
+                        resp.Result?.Item2?.Close();
                         resp.Result?.Item2?.Dispose();
                         return new Tuple<FrameExchangeResponse, Stream, PosResult>(resp.Result.Item1, null, result);
                     }

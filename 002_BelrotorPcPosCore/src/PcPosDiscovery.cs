@@ -49,7 +49,7 @@ namespace Belrotor.PcPos.Core
 
         public void AborSearchOperation()
         {
-            _cancelSearch.Cancel();
+            _cancelSearch?.Cancel();
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace Belrotor.PcPos.Core
                         // Receive blocks, so it runs as its own job that can be abandoned when
                         // cancelSearch fires.
                         Job<byte[]> j = Job.Run(() => { return _searchClient.Receive(ref remoteEp); }, "searchClient.Receive", cancelSearch);
-                        if (!j.Wait(cancelSearch))
+                        if (!j.Wait(cancelSearch) || cancelSearch.IsCancellationRequested)
                         {
                             break;
                         }
@@ -132,9 +132,10 @@ namespace Belrotor.PcPos.Core
                 List<PosDevice> searchResult = new List<PosDevice>();
                 try
                 {
-                    // Waits at most timeOut for the listener, then reports whatever has been
-                    // collected so far.
+                    // Waits at most timeOut for the listener, then stops it and reports whatever
+                    // has been collected so far.
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
+                    _cancelSearch?.Cancel();
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(searchResult.Distinct()));
                     CleanSearchOperation();
                     return searchResult.Distinct();
@@ -177,6 +178,7 @@ namespace Belrotor.PcPos.Core
                 try
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
+                    _cancelSearch?.Cancel();
                     finalResult = searchResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
@@ -234,12 +236,13 @@ namespace Belrotor.PcPos.Core
                 try
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
+                    _cancelSearch?.Cancel();
                     finalResult = searchResult.FindAll(devices => devices.IpAddress.Equals(ip));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
-                catch (OperationCanceledException e)
+                catch (Exception e)
                 {
                     finalResult = searchResult.FindAll(devices => devices.IpAddress.Equals(ip));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
@@ -274,12 +277,13 @@ namespace Belrotor.PcPos.Core
                 try
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
+                    _cancelSearch?.Cancel();
                     finalResult = searchResult.FindAll(devices => devices.TerminalId.Equals(terminalId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
-                catch (OperationCanceledException e)
+                catch (Exception e)
                 {
                     finalResult = searchResult.FindAll(devices => devices.TerminalId.Equals(terminalId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
@@ -315,12 +319,13 @@ namespace Belrotor.PcPos.Core
                 try
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
+                    _cancelSearch?.Cancel();
                     finalResult = searchResult.FindAll(devices => devices.MerchantId.Equals(merchantId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
-                catch (OperationCanceledException e)
+                catch (Exception e)
                 {
                     finalResult = searchResult.FindAll(devices => devices.MerchantId.Equals(merchantId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
@@ -349,12 +354,13 @@ namespace Belrotor.PcPos.Core
         }
         protected virtual void Dispose(bool disposing)
         {
-            // Repeat calls return at once.
+            // Repeat calls return at once. A search still running is stopped and its port released.
             if (_disposed)
             {
                 return;
             }
             _disposed = true;
+            CleanSearchOperation();
         }
     }
 

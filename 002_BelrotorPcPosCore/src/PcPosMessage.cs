@@ -57,11 +57,11 @@ public class PcPosMessage : IDisposable
 
 				List<byte> VersionMessage = ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length, FramePduLen.Version);
 
-				if (!Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(FrameVersion.Khadamat))
+				if (!Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(((int)FrameVersion.Khadamat).ToString("d").PadLeft(FramePduLen.Version, '0')))
 				{
 					IsHnadShakeOn = true;
 				}
-				else if (!Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(FrameVersion.Khadamat))
+				else if (Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(((int)FrameVersion.Khadamat).ToString("d").PadLeft(FramePduLen.Version, '0')))
 				{
 					IsHnadShakeOn = false;
 				}
@@ -86,7 +86,7 @@ public class PcPosMessage : IDisposable
 					case 25:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 26:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
 					case 4:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					default:
@@ -106,6 +106,24 @@ public class PcPosMessage : IDisposable
 		}
 
 	}
+
+    /// <summary>
+    /// Reads one frame into buffer, reading again until the bytes its length field counts have
+    /// come, the first size bytes are filled or the stream ends; the rest of buffer is zeroed.
+    /// </summary>
+    int ReadFrame(Stream stream, byte[] buffer, int size)
+    {
+		int count = stream.Read(buffer, 0, size), length = 0, read = 1;
+		while (read > 0 && count > 0 && count < size && (count < FramePduLen.Header + FramePduLen.Length
+			|| int.TryParse(Encoding.ASCII.GetString(buffer, FramePduLen.Header, FramePduLen.Length), out length)
+			&& count < FramePduLen.Header + FramePduLen.Length + length))
+		{
+			read = stream.Read(buffer, count, size - count);
+			count += read;
+		}
+		Array.Clear(buffer, count, buffer.Length - count);
+		return count;
+    }
 
     Byte CalLrc(byte[] Buffer)
     {
@@ -230,11 +248,13 @@ public class PcPosMessage : IDisposable
 						else if (LanConnect.IsCanceled)
 						{
 							Logger.Warn("Lan connection canceled by client (code=2).");
+							Connection.Close();
 							return new Tuple<FrameExchangeResponse, Stream>(FrameExchangeResponse.CanceledByClient, null);
 						}
 						else if (LanConnect.IsFaulted)
 						{
 							Logger.Error("Lan connection faulted and canceled by client (code=2).");
+							Connection.Close();
 							return new Tuple<FrameExchangeResponse, Stream>(FrameExchangeResponse.CanceledByClient, null);
 						}
 						else if (LanConnect.IsTimeOut)
@@ -337,7 +357,7 @@ public class PcPosMessage : IDisposable
 						{
 							if (connectionType == PcPosConnectionType.Lan)
 							{
-								stream.Read(ReceiveBuffer, 0, ReceiveBuffer.Length);
+								ReadFrame(stream, ReceiveBuffer, ReceiveBuffer.Length);
 							}
 							else if (connectionType == PcPosConnectionType.Serial)
 							{
@@ -432,7 +452,7 @@ public class PcPosMessage : IDisposable
 					{
 						if (connectionType == PcPosConnectionType.Lan)
 						{
-							return stream.Read(ReceiveBuffer, 0, 1024);
+							return ReadFrame(stream, ReceiveBuffer, 1024);
 						}
 						else if (connectionType == PcPosConnectionType.Serial)
 						{
@@ -531,7 +551,8 @@ public class PcPosMessage : IDisposable
     {
 		try
 		{
-			this.SerialComm.Close();
+			this.SerialComm?.Close();
+			Connection?.Close();
 		}
 		catch(Exception ex)
         {

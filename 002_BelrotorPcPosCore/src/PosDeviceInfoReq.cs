@@ -57,7 +57,7 @@ namespace Belrotor.PcPos.Core
                 int splitLength = respLength;
                 // Every character above 256 shortens the taken span by one. This brings a
                 // byte-based length back into line with the count of decoded characters.
-                for (int i = pos; i < respLength; i++)
+                for (int i = pos; i < pos + respLength; i++)
                 {   
                     if(i<chars.Count && chars.GetRange(i,1)[0] > 256)
                         splitLength--;

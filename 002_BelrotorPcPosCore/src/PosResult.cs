@@ -146,15 +146,16 @@ namespace Belrotor.PcPos.Core
                 if (string.IsNullOrEmpty(resource))
                 {
                     int code = -1;
+                    var lookupCode = ResponseCode;
                     // A code with no resource is retried without leading zeros, so "05" becomes
-                    // "5" while "00" is kept. The getter writes this back into ResponseCode.
+                    // "5" while "00" is kept. ResponseCode itself is left as it is.
                     if (int.TryParse(ResponseCode, out code))
                     {
-                        ResponseCode = ResponseCode == "00" ? "00" : code.ToString();
+                        lookupCode = ResponseCode == "00" ? "00" : code.ToString();
                     }
-                    resource = rsxResourceSet.GetString("SwitchCode_" + ResponseCode);
+                    resource = rsxResourceSet.GetString("SwitchCode_" + lookupCode);
                     if (string.IsNullOrEmpty(resource))
-                        resource = rsxResourceSet.GetString("PosCode_" + ResponseCode);
+                        resource = rsxResourceSet.GetString("PosCode_" + lookupCode);
                 }
 
                 // A value set explicitly wins, but only after the lookup above has run.

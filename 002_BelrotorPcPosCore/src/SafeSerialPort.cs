@@ -152,8 +152,10 @@ namespace Belrotor.PcPos.Core
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Error(ex);
+                LastException = ex;
             }
 
         }

@@ -187,7 +187,7 @@ namespace Belrotor.PcPos.Core
                 buffer.Add((byte)readByte);
             }
 
-            lock (ReceiveBuffer)
+            lock (receiveLock)
             {
                 // The whole reply replaces the buffer; an unread earlier reply is lost.
                 ReceiveBuffer = buffer.ToArray();
@@ -255,7 +255,7 @@ namespace Belrotor.PcPos.Core
             {
                 try
                 {
-                    lock (ReceiveBuffer)
+                    lock (receiveLock)
                     {
                         if (ReceiveBuffer == null || ReceiveBuffer.Length == 0)
                         {
@@ -264,9 +264,9 @@ namespace Belrotor.PcPos.Core
 
                         var output = new byte[ReceiveBuffer.Length];
                         ReceiveBuffer.CopyTo(output, 0);
-                        // Zeroes the shared array after copying, so a later Receive without a new
-                        // reply sees zeros of the old length, not an empty array.
-                        Array.Clear(ReceiveBuffer, 0, ReceiveBuffer.Length);
+                        // Empties the buffer after copying, so a later Receive without a new reply
+                        // gets an empty array.
+                        ReceiveBuffer = new byte[0];
 
                         return output;
                     }
@@ -288,7 +288,7 @@ namespace Belrotor.PcPos.Core
             {
                 try
                 {
-                    lock (ReceiveBuffer)
+                    lock (receiveLock)
                     {
                         if (ReceiveBuffer == null || ReceiveBuffer.Length == 0)
                         {
@@ -297,7 +297,7 @@ namespace Belrotor.PcPos.Core
 
                         var output = new byte[ReceiveBuffer.Length];
                         ReceiveBuffer.CopyTo(output, 0);
-                        Array.Clear(ReceiveBuffer, 0, ReceiveBuffer.Length);
+                        ReceiveBuffer = new byte[0];
 
                         return output;
                     }
@@ -319,9 +319,12 @@ namespace Belrotor.PcPos.Core
 
         public void Send(PcPosBaseMessage message)
         {
-            // Stale input is discarded before sending, so the next reply read belongs to this
-            // message.
+            // Stale input, and a reply that came after an earlier Receive gave up, are discarded
+            // before sending, so the next reply read belongs to this message.
             ClearBuffer();
+            lock (receiveLock)
+                ReceiveBuffer = new byte[0];
+            signal.Reset();
             var buffer = message.Build();
             if (Connection != null && Connection.IsOpen)
             {
@@ -377,6 +380,7 @@ namespace Belrotor.PcPos.Core
 
         #region Fields
         private AutoResetEvent signal = new AutoResetEvent(false);
+        private readonly object receiveLock = new object();
         private readonly object locker = new object();
         private bool isDisconnected = true;
         private int baudRate;

@@ -32,7 +32,7 @@ namespace Belrotor.PcPos.Core
             {
                 // Example: count "05" with type value 1 gives 2 + 1 = 3, sent as "003". A type
                 // value of 10 or more adds two digits.
-                int length = _count.Length + ((int)TransactionType).ToString().Length;
+                int length = Count.Length + ((int)TransactionType).ToString().Length;
                 return length.ToString().PadLeft(3, '0');
             }
         }

@@ -236,7 +236,7 @@ namespace Belrotor.PcPos.Core{
                 return false;
             }
             // Stops at the first component that differs.
-            return comparer.Equals(item1, objTuple.item1) && object.Equals(item2, objTuple.item2) && object.Equals(item3, objTuple.item3);
+            return comparer.Equals(item1, objTuple.item1) && comparer.Equals(item2, objTuple.item2) && comparer.Equals(item3, objTuple.item3);
         }
         //
         // Summary:
@@ -455,7 +455,7 @@ namespace Belrotor.PcPos.Core{
                 return false;
             }
             // Stops early when the first components differ.
-            return comparer.Equals(item1, objTuple.item1) && object.Equals(item2, objTuple.item2);
+            return comparer.Equals(item1, objTuple.item1) && comparer.Equals(item2, objTuple.item2);
         }
         //
         // Summary:

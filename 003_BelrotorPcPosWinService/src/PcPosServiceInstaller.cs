@@ -286,8 +286,8 @@ namespace Belrotor.PcPos.WinService
         }
 
         /// <summary>
-        /// Deletes the parent of the assembly folder recursively, ignoring errors;
-        /// "C:\A\B\PcPos.exe" removes "C:\A".
+        /// Deletes the assembly folder recursively, ignoring errors; "C:\A\B\PcPos.exe" removes
+        /// "C:\A\B", so nothing outside the service's own folder is touched.
         /// </summary>
         private void PcPosServiceInstaller_AfterUninstall(object sender, InstallEventArgs e)
         {
@@ -295,7 +295,7 @@ namespace Belrotor.PcPos.WinService
 
             try
             {
-                dir.Parent.Delete(true);
+                dir.Delete(true);
             }
             catch (Exception)
             {

@@ -66,11 +66,11 @@ namespace Belrotor.PcPos.WcfService
             if (!string.IsNullOrEmpty(pBaseInputData.DeviceType) && pBaseInputData.DeviceType.Equals(((int)DeviceType.Magic).ToString(), StringComparison.InvariantCultureIgnoreCase))
                 posDeviceType = (DeviceType)Enum.Parse(typeof(DeviceType), pBaseInputData.DeviceType);
 
-            //handle device settings from config file
+            //handle device settings from config file: the entry named after the device's IP or serial port
             if (string.IsNullOrEmpty(pBaseInputData.DeviceType))
-                if (instance.GetSettings().Any(s => s.DeviceType.Equals("DeviceType", StringComparison.InvariantCultureIgnoreCase)))
+                if (instance.GetSettings().Any(s => s.Name.Equals(deviceID, StringComparison.InvariantCultureIgnoreCase)))
                 {
-                    var dtype = Convert.ToInt32(instance.GetSettings().First(s => s.DeviceType.Equals("DeviceType", StringComparison.InvariantCultureIgnoreCase)).DeviceType);
+                    var dtype = Convert.ToInt32(instance.GetSettings().First(s => s.Name.Equals(deviceID, StringComparison.InvariantCultureIgnoreCase)).DeviceType);
                     switch (dtype)
                     {
                         case 0://LAN
@@ -222,6 +222,7 @@ namespace Belrotor.PcPos.WcfService
 
         public string Restart()
         {
+            lock (customSession)
             for (var i = customSession.Count - 1; i >= 0; i--)
             {
                 var kp = customSession.ElementAt(i);
@@ -266,7 +267,9 @@ namespace Belrotor.PcPos.WcfService
                 CheckBaseInputParameters(pInputData);
 
                 PcPosBusiness pcPos;
-                HandleCustomSession(pInputData, out pcPos);
+                // The sessions are shared by all requests, so they are looked up one request at a time.
+                lock (customSession)
+                    HandleCustomSession(pInputData, out pcPos);
 
                 //set serial port parameters
                 if (pcPos.ConnectionType == PcPosConnectionType.SerialPort)
@@ -618,7 +621,8 @@ namespace Belrotor.PcPos.WcfService
             try
             {
                 PcPosBusiness pcPos;
-                HandleCustomSession(pInputData, out pcPos);
+                lock (customSession)
+                    HandleCustomSession(pInputData, out pcPos);
                 if (pcPos != null) pcPos.AbortPcPosOperation();
 
                 return new Response.PcPosResponse { ResponseCode = "0" };

@@ -176,7 +176,7 @@ namespace Belrotor.PcPos.WcfService
 
                     // The check stops a second copy of the behavior being added to an endpoint
                     // when hosting starts again.
-                    if (!ep.Behaviors.Contains(new EnableCrossOriginResourceSharingBehavior()))
+                    if (!ep.Behaviors.Contains(typeof(EnableCrossOriginResourceSharingBehavior)))
                     {
                         ep.Behaviors.Add(new EnableCrossOriginResourceSharingBehavior());
                     }

@@ -203,13 +203,15 @@ namespace Belrotor.PcPos.Tests.Activex
             var card = control.SyncCardInfo();
             var cardEvent = Raised<PcPosCardInfo>(h => control.OnCardInfoResultEvent += r => h(r), control.AsyncCardInfo);
             var reads = 0;
-            var twice = new ManualResetEvent(false);
+            var thrice = new ManualResetEvent(false);
             control.OnCardInfoResultEvent += r =>
             {
-                if (Interlocked.Increment(ref reads) == 2) twice.Set();
+                if (Interlocked.Increment(ref reads) == 3) thrice.Set();
             };
+            // A host handler that throws is logged; the reads go on.
+            control.OnCardInfoResultEvent += r => throw new InvalidOperationException();
             control.StartGettingCardInfo();
-            Assert.True(twice.WaitOne(10000));
+            Assert.True(thrice.WaitOne(10000));
             control.StopGettingCardInfo();
             Thread.Sleep(1000);
             var afterStop = reads;
@@ -309,11 +311,13 @@ namespace Belrotor.PcPos.Tests.Activex
 
             var ports = control.GetSerialPort();
             var result = control.GetInterfaceSafetyOptions(ref interfaceId, out var supported, out var enabled);
+            var markedSafe = control.SetInterfaceSafetyOptions(ref interfaceId, 3, 3);
 
             Assert.Equal(string.Join(",", SerialPort.GetPortNames()), ports);
             Assert.Equal(0, result);
-            Assert.Equal(3, supported);
-            Assert.Equal(3, enabled);
+            Assert.Equal(0, supported);
+            Assert.Equal(0, enabled);
+            Assert.NotEqual(0, markedSafe);
         }
     }
 }

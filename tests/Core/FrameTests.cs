@@ -73,5 +73,23 @@ namespace Belrotor.PcPos.Tests.Core
             Assert.Equal("0005004", System.Text.Encoding.ASCII.GetString(frame, 8, 7));
             Assert.Equal(PacketType.REQ, activity.State);
         }
+
+        [Fact]
+        public void A_field_set_again_replaces_the_one_before_and_a_short_field_counts_its_padding()
+        {
+            var message = new TransactionMessage();
+            message.SetPacketType(PacketType.REQ).SetVersion(FrameVersion.Belrotor);
+            message.SetSerialNo("SN0123456789ABCDEF");
+            message.SetInvoiceNumber("INV1");
+            message.SetOrderId("1");
+            message.SetOrderId("22");
+
+            var body = System.Text.Encoding.ASCII.GetString(message.GetFrame());
+            var controlFrame = ((PcPosBaseMessage)message).GetFrame();
+
+            Assert.Equal("INV1          \u001000222", body);
+            Assert.Equal(new byte[] { 2, (byte)'0', (byte)'0', (byte)'2', 25, 3 }, controlFrame);
+            Assert.Equal(5, new StringMessageBuilder("Field", 1, "AB", 5, System.Text.Encoding.ASCII).Length);
+        }
     }
 }

@@ -226,11 +226,13 @@ namespace Belrotor.PcPos.Tests.Core
             var nobody = StandIns.Business(18999);
             nobody.Amount = "25000";
             var notConnected = nobody.SyncSaleTransaction();
+            var noCard = nobody.SyncCardInfo();
 
             Assert.Equal((int)BelrotorStatusCodes.ExceptionThrow, small.PcPosStatusCode);
             Assert.Equal(((int)BelrotorErrorCodes.InvalidAmount).ToString(), small.ResponseCode);
             Assert.Equal((int)BelrotorStatusCodes.NotConnected, notConnected.PcPosStatusCode);
             Assert.Equal("223", notConnected.ResponseCode);
+            Assert.Equal((int)FrameExchangeResponse.CanceledByClient, noCard.PcPosStatusCode);
         }
 
         [Fact]

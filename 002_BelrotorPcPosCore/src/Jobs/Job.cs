@@ -26,7 +26,7 @@ namespace Belrotor.PcPos.Core.Jobs
         public virtual ManualResetEvent JobWaitEvent { get; set; }
         public virtual ManualResetEvent JobWaiResultEvent { get; set; }
         private object LockObject = new object();
-        public virtual WaitHandle AsyncWaitHandle { get { return Token.Token.WaitHandle; } }
+        public virtual WaitHandle AsyncWaitHandle { get { return JobWaitEvent; } }
         public virtual bool CompletedSynchronously { get { return false; } }
         public virtual bool IsCompleted { get; protected set; }
         public virtual bool IsCanceled { get; protected set; }
@@ -208,7 +208,7 @@ namespace Belrotor.PcPos.Core.Jobs
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
-            token.Canceled += () =>
+            Action onCanceled = () =>
             {
                 lock (LockObject)
                 {
@@ -217,9 +217,10 @@ namespace Belrotor.PcPos.Core.Jobs
                 }
 
             };
-
+            token.Canceled += onCanceled;
 
             var ret = JobWaitEvent.WaitOne(millisecondsTimeout);
+            token.Canceled -= onCanceled;
 
             lock (LockObject)
             {
@@ -262,7 +263,7 @@ namespace Belrotor.PcPos.Core.Jobs
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
-            token.Canceled += () =>
+            Action onCanceled = () =>
             {
                 lock (LockObject)
                 {
@@ -271,8 +272,9 @@ namespace Belrotor.PcPos.Core.Jobs
                 }
 
             };
-
+            token.Canceled += onCanceled;
             var ret = JobWaitEvent.WaitOne();
+            token.Canceled -= onCanceled;
 
             lock (LockObject)
             {
@@ -307,14 +309,13 @@ namespace Belrotor.PcPos.Core.Jobs
 
         public virtual bool Wait(TimeSpan timeout)
         {
-            JobWaitEvent.Reset();
             if (Thread == null)
                 throw new InvalidOperationException("Job must be executed.");
 
             JobWaitEvent.WaitOne(timeout);
 
             if (!IsCanceled)
-                return IsCompleted;
+                return IsCompleted && !IsFaulted;
 
             return !IsCanceled;
         }

@@ -52,13 +52,14 @@ namespace Belrotor.PcPos.Core.MessageEngine
                         for (int i = 0; i < 16; i++)
                             key[i] = (byte)(encryptionKey1[i] * serialNo[i]);
 
-                        TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider()
+                        using (TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider()
                         {
                             Key = key,
                             Mode = CipherMode.ECB,
                             Padding = PaddingMode.Zeros,
-                        };
-                        return des.CreateEncryptor().TransformFinalBlock(data.ToArray(), 0, data.ToArray().Length);
+                        })
+                        using (var encryptor = des.CreateEncryptor())
+                            return encryptor.TransformFinalBlock(data.ToArray(), 0, data.ToArray().Length);
                     }
                     else
                         return body.ToArray();
@@ -149,6 +150,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
         {
             if (string.IsNullOrEmpty(value))
                 return this;
+            DllVersion = value;
             string ver = string.Format("{0:D2}{1}", value.Length, value);
             items.Add(new StringMessageBuilder("DLL Version", 6, ver, 3, Encoding.ASCII, false, '0'));
             return this;

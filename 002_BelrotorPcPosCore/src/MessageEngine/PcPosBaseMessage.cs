@@ -47,7 +47,8 @@ namespace Belrotor.PcPos.Core.MessageEngine
         {
             this.Version = version;
             // Version is written as its numeric value ("d"), left-padded with '0' to the version
-            // field width.
+            // field width. A version set earlier is replaced.
+            this.items.RemoveAll(mb => mb.Order == 2);
             this.items.Add(new StringMessageBuilder("Message Version", 2, Version.ToString("d"), FramePduLen.Version, Encoding.ASCII, false, '0'));
 
             return this;
@@ -61,8 +62,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
             // empty keeps whatever version was set.
             if (string.IsNullOrEmpty(serialNo) == false)
             {
-                // This adds a second version item at order 2; AddToFrame would refuse it as a
-                // duplicate, but items.Add here does not check.
+                // SetVersion replaces the version item at order 2.
                 this.SetVersion(FrameVersion.BelrotorEncryption);
             }
             return this;

@@ -7,9 +7,8 @@ namespace Belrotor.PcPos.Core.MessageEngine
         public string Data { get; set; }
 
         /// <summary>
-        /// Predicted byte count: data at or over MaxLength counts as its own length. Shorter
-        /// right-padded data counts unpadded, though GetFrame pads it; e.g. "AB" with MaxLength 5
-        /// gives 2 here but 5 bytes in the frame.
+        /// Predicted byte count: data at or over MaxLength counts as its own length. Shorter data
+        /// counts MaxLength, as GetFrame pads it either side; e.g. "AB" with MaxLength 5 gives 5.
         /// </summary>
         public override int Length
         {
@@ -17,7 +16,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
             {
                 // Throws if Data is null.
                 if (this.Data.Length >= this.MaxLength) return this.Data.Length;
-                return this.IsPadRight ? this.Data.Length : this.MaxLength;
+                return this.MaxLength;
             }
         }
 

@@ -104,8 +104,9 @@ namespace Belrotor.PcPos.Core.MessageEngine
                         {
                             key[i] = (byte)(serial[i] * seri[i]);
                         }
-                        var decrypt = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.Zeros };
-                        return decrypt.CreateEncryptor().
+                        using (var decrypt = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.Zeros })
+                        using (var encryptor = decrypt.CreateEncryptor())
+                            return encryptor.
                   TransformFinalBlock(finalFrame.ToArray(), 0, finalFrame.ToArray().Length);
                     }
                     else
@@ -132,6 +133,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
         internal TransactionMessage SetInvoiceNumber(string invoiceNumber)
         {
             InvoiceNumber = invoiceNumber;
+            transactionItems.RemoveAll(mb => mb.Order == 1);
             transactionItems.Add(new StringMessageBuilder("InvoiceNumber", 1, invoiceNumber, 10, Encoding.ASCII, true, ' '));
             return this;
         }
@@ -139,6 +141,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
         internal TransactionMessage SetFunctionCode(string functionCode)
         {
             FunctionCode = functionCode;
+            transactionItems.RemoveAll(mb => mb.Order == 2);
             transactionItems.Add(new StringMessageBuilder("Function Code", 2, functionCode, 4, Encoding.ASCII, true, ' '));
             return this;
         }
@@ -173,6 +176,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (multiAccount.Length <= OptionalFieldLength ? multiAccount.Length : OptionalFieldLength).ToString()
                             .PadLeft(3, '0') + multiAccount;
                 BitMap |= 1 << 0;
+                transactionItems.RemoveAll(mb => mb.Order == 6);
                 transactionItems.Add(new StringMessageBuilder("Multi-Iban", 6, Field1, 3, Encoding.ASCII, false, '0'));
             }
 
@@ -195,6 +199,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (saleId.Length <= OptionalFieldLength ? saleId.Length : OptionalFieldLength).ToString()
                             .PadLeft(3, '0') + saleId;
                 BitMap |= 1 << 1;
+                transactionItems.RemoveAll(mb => mb.Order == 7);
                 transactionItems.Add(new StringMessageBuilder("Sale Id", 7, Field2, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -214,6 +219,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                 var data = bcdSaleId.ToBcd();
                 var finalData = new List<byte>(Utility.ConvertToBinaryCodedDecimal(false, (data.Length <= OptionalFieldLength ? data.Length : OptionalFieldLength).ToString().PadLeft(3, '0')));
                 finalData.AddRange(data);
+                transactionItems.RemoveAll(mb => mb.Order == 7);
                 transactionItems.Add(new ByteArrayMessageBuilder("Multi Sale Id", 7, finalData.ToArray(), 3));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -239,6 +245,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                             .PadLeft(3, '0') + serviceInfo;
 
                 BitMap |= 1 << 1;
+                transactionItems.RemoveAll(mb => mb.Order == 7);
                 transactionItems.Add(new StringMessageBuilder("Fixed Duty", 7, Field2, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -262,6 +269,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (billInfo.Length <= OptionalFieldLength ? billInfo.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + billInfo;
                 BitMap |= 1 << 2;
+                transactionItems.RemoveAll(mb => mb.Order == 8);
                 transactionItems.Add(new StringMessageBuilder("Bill Info", 8, Field3, 3, Encoding.ASCII, false, '0'));
             }
 
@@ -284,6 +292,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (cardInfo.Length <= OptionalFieldLength ? cardInfo.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + cardInfo;
                 BitMap |= 1 << 3;
+                transactionItems.RemoveAll(mb => mb.Order == 9);
                 transactionItems.Add(new StringMessageBuilder("Card Info", 9, Field4, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -305,6 +314,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (orderId.Length <= OptionalFieldLength ? orderId.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + orderId;
                 BitMap |= 1 << 4;
+                transactionItems.RemoveAll(mb => mb.Order == 10);
                 transactionItems.Add(new StringMessageBuilder("Order Id", 10, Field5, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -325,6 +335,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (value.Length <= OptionalFieldLength ? value.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + value;
                 BitMap |= (1 << 5);
+                transactionItems.RemoveAll(mb => mb.Order == 11);
                 transactionItems.Add(new StringMessageBuilder("Advertisement",
                     11, Field6, 3, Encoding.GetEncoding(1256), false, '0'));
             }
@@ -347,6 +358,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (value.Length <= OptionalFieldLength ? value.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + value;
                 BitMap |= 1 << 6;
+                transactionItems.RemoveAll(mb => mb.Order == 12);
                 transactionItems.Add(new StringMessageBuilder("Field 7", 12, Field7, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
@@ -368,6 +380,7 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     (value.Length <= OptionalFieldLength ? value.Length : OptionalFieldLength).ToString().
                             PadLeft(3, '0') + value;
                 BitMap |= 1 << 7;
+                transactionItems.RemoveAll(mb => mb.Order == 13);
                 transactionItems.Add(new StringMessageBuilder("Field 8", 13, Field8, 3, Encoding.ASCII, false, '0'));
             }
             transactionItems.RemoveAll(mb => mb.Order == 5);
