@@ -91,7 +91,7 @@ namespace Belrotor.PcPos.Core
                             pi.SetValue(pos, enumerator.Current??"127.0.0.1", null);
                         }
                         //Adding Object to List if IP not Exists
-                        if (!searchResult.Exists(d => d.IpAddress.Equals(pos.IpAddress)))
+                        if (!searchResult.Exists(d => string.Equals(d.IpAddress, pos.IpAddress)))
                         {
                             // pos is reused for every announcement, so a copy is stored here;
                             // adding pos itself would make every entry the same object. Only the
@@ -179,14 +179,14 @@ namespace Belrotor.PcPos.Core
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
                     _cancelSearch?.Cancel();
-                    finalResult = searchResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.MerchantName, convertedMerchantName));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
                 catch (Exception e)
                 {
-                    finalResult = searchResult.FindAll(devices => devices.MerchantName.Equals(convertedMerchantName));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.MerchantName, convertedMerchantName));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     e.LogPcPos();
@@ -237,14 +237,14 @@ namespace Belrotor.PcPos.Core
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
                     _cancelSearch?.Cancel();
-                    finalResult = searchResult.FindAll(devices => devices.IpAddress.Equals(ip));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.IpAddress, ip));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
                 catch (Exception e)
                 {
-                    finalResult = searchResult.FindAll(devices => devices.IpAddress.Equals(ip));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.IpAddress, ip));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     e.LogPcPos();
@@ -278,14 +278,14 @@ namespace Belrotor.PcPos.Core
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
                     _cancelSearch?.Cancel();
-                    finalResult = searchResult.FindAll(devices => devices.TerminalId.Equals(terminalId));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.TerminalId, terminalId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
                 catch (Exception e)
                 {
-                    finalResult = searchResult.FindAll(devices => devices.TerminalId.Equals(terminalId));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.TerminalId, terminalId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     e.LogPcPos();
@@ -320,14 +320,14 @@ namespace Belrotor.PcPos.Core
                 {
                     SearchPos(port, searchResult, _cancelSearch).Wait(timeOut);
                     _cancelSearch?.Cancel();
-                    finalResult = searchResult.FindAll(devices => devices.MerchantId.Equals(merchantId));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.MerchantId, merchantId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     return finalResult.Distinct();
                 }
                 catch (Exception e)
                 {
-                    finalResult = searchResult.FindAll(devices => devices.MerchantId.Equals(merchantId));
+                    finalResult = searchResult.FindAll(devices => string.Equals(devices.MerchantId, merchantId));
                     OnSearchPcPos?.Invoke(this,new DiscoveryResult(finalResult.Distinct()));
                     CleanSearchOperation();
                     e.LogPcPos();
