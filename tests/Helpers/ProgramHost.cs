@@ -17,7 +17,7 @@ namespace Belrotor.PcPos.Tests.Helpers
         public const string Address = "http://127.0.0.1:8050/";
 
         private static readonly string Folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "..", "..", "..", "..", "003_BelrotorPcPosWinService", "bin", "Debug", "net48"));
+            "..", "..", "..", "..", "Belrotor.PcPos.WinService", "bin", "Debug", "net48"));
 
         private readonly string _lockFile = Path.Combine(Path.GetTempPath(), "pcpos-tests-" + Guid.NewGuid() + ".lock");
 
