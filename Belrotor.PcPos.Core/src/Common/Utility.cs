@@ -11,8 +11,9 @@ namespace Belrotor.PcPos.Core.Common
     using Newtonsoft.Json;
 
     /// <summary>
-    /// The helpers the frame, activity and service classes share besides those in Common.cs:
-    /// logging, frame checksums, Persian dates, BCD, and the call to the bank's web service.
+    /// The helpers the frame, activity and service classes share besides those in
+    /// Utility.Messages.cs: logging, frame checksums, Persian dates, BCD, and the call to the bank's
+    /// web service.
     /// </summary>
     public static partial class Utility
     {
