@@ -2,13 +2,12 @@ namespace Belrotor.PcPos.Core
 {
     /// <summary>
     /// Terminal kinds, numbered as the pcPosDevices setting numbers them: 0 LAN, 1 Magic (a serial
-    /// device, also named SerialPort), 2 serial keyboard terminal.
+    /// device), 2 serial keyboard terminal.
     /// </summary>
     public enum DeviceType
     {
         IpPayment = 0,
         Magic = 1,
-        SerialPort = Magic,
         Keyboard = 2,
         Bitel = 3
     }

@@ -138,23 +138,23 @@ namespace Belrotor.PcPos.Core
                 // The handshake frame uses FrameVersion.Belrotor while the request itself uses
                 // BelrotorV2.
                 var packetTypePlaceHolder = new NonTransactionMessage();
-                packetTypePlaceHolder.SetPacketType(PacketType.Inm);
+                packetTypePlaceHolder.SetPacketType(PacketType.INM);
                 packetTypePlaceHolder.SetVersion(FrameVersion.Belrotor);
                 var request = Transmit(packetTypePlaceHolder, OrderId, out PcPosStatusCode);
 
                 // State is set by Transmit from the terminal's reply; anything other than Ack
                 // ends the flow with the current PcPosStatusCode.
-                if (State == PacketType.Ack)
+                if (State == PacketType.ACK)
                 {
                     trManager = new NonTransactionMessage();
-                    trManager.SetPacketType(PacketType.Request);
+                    trManager.SetPacketType(PacketType.REQ);
                     trManager.SetVersion(FrameVersion.BelrotorV2);
                     trManager.SetSerialNo(serialNo);
                     trManager.SetFunctionCode(TransactionFunctionCode); // تراکنش فودبسکت سیف
                     trManager.SetAmount(Amount);
                     request = Transmit(trManager, OrderId, out PcPosStatusCode);
 
-                    if (State == PacketType.Ack)
+                    if (State == PacketType.ACK)
                     {
                         try
                         {
@@ -163,7 +163,7 @@ namespace Belrotor.PcPos.Core
                             request = Modem.Receive();
                             Analyze(request, OrderId, out PcPosStatusCode);
 
-                            if (State == PacketType.Response)
+                            if (State == PacketType.RES)
                             {
                                 // Result is returned by reference with OrderId and status written
                                 // onto it, not copied.
@@ -188,17 +188,17 @@ namespace Belrotor.PcPos.Core
                             {
                                 trManager = new NonTransactionMessage();
 
-                                if (State == PacketType.Response || State == PacketType.Eot)
+                                if (State == PacketType.RES || State == PacketType.EOT)
                                 {
-                                    trManager.SetPacketType(PacketType.Ack);
+                                    trManager.SetPacketType(PacketType.ACK);
                                 }
                                 else if (Modem.HasTimeoutError)
                                 {
-                                    trManager.SetPacketType(PacketType.Eot);
+                                    trManager.SetPacketType(PacketType.EOT);
                                 }
                                 else
                                 {
-                                    trManager.SetPacketType(PacketType.Nack);
+                                    trManager.SetPacketType(PacketType.NAK);
                                 }
 
                                 trManager.SetVersion(FrameVersion.Belrotor);

@@ -98,14 +98,14 @@ namespace Belrotor.PcPos.Core
             // The caller's pTimeout is not used here; it is used only by Receive and
             // DisconnectFromPos.
             var lTimeout = new[] { 6000, 6000, 6000 };
-            if (type == PacketType.Inm)
+            if (type == PacketType.INM)
             {
                 // PosSerialNo goes into every frame, together with the version the caller chose
                 // for this step.
                 pUnencryptedMessage = P3500.CreatePcPosFrame(pMessage, type, PosSerialNo, pFrameVersion);
             }
             else
-            if (type == PacketType.Request)
+            if (type == PacketType.REQ)
                 pUnencryptedMessage = P3500.CreatePcPosFrame(pMessage, type, PosSerialNo,
                     pFrameVersion);
             // Sends through the shared message object. The final argument is true here and false
@@ -178,7 +178,7 @@ namespace Belrotor.PcPos.Core
             {
                 try
                 {
-                    byte[] pUnencryptedMessage = P3500.CreatePcPosFrame(new byte[0], PacketType.Eot,PosSerialNo,PcPosMessageVersion);
+                    byte[] pUnencryptedMessage = P3500.CreatePcPosFrame(new byte[0], PacketType.EOT,PosSerialNo,PcPosMessageVersion);
                     // A null stream counts as already disconnected and is reported as Success
                     // without sending anything.
                     if (pPcPosStream == null)
@@ -223,7 +223,7 @@ namespace Belrotor.PcPos.Core
                     byte[] cprotocolMessage = new byte[0];
                     // The handshake carries an empty payload and always uses the plain Belrotor
                     // frame, whatever PcPosMessageVersion holds.
-                    var setup = SendMessage(cprotocolMessage, PacketType.Inm, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var setup = SendMessage(cprotocolMessage, PacketType.INM, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     setup.Wait();
                     if (setup.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -264,7 +264,7 @@ namespace Belrotor.PcPos.Core
                     cprotocolMessage = SaleDetailes.SerializeRequestData();
                     // The sale request is also sent with the plain Belrotor frame. The other
                     // request methods send theirs as BelrotorV2.
-                    var resp = SendMessage(cprotocolMessage, PacketType.Request, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var resp = SendMessage(cprotocolMessage, PacketType.REQ, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     resp.Wait();
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -387,7 +387,7 @@ namespace Belrotor.PcPos.Core
                     byte[] cprotocolMessage = new byte[0];
                     // The handshake uses the plain Belrotor frame even though the request that
                     // follows uses BelrotorV2.
-                    var setup = SendMessage(cprotocolMessage, PacketType.Inm, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var setup = SendMessage(cprotocolMessage, PacketType.INM, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     setup.Wait();
                     if (setup.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -410,7 +410,7 @@ namespace Belrotor.PcPos.Core
                         return new Tuple<FrameExchangeResponse, PosCardInfoResult>(setup.Result.Item1, null);
                     }
                     cprotocolMessage = RequestCardInfoDetailes.SerializeRequestData();
-                    var resp = SendMessage(cprotocolMessage, PacketType.Request, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
+                    var resp = SendMessage(cprotocolMessage, PacketType.REQ, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
                     resp.Wait();
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -497,7 +497,7 @@ namespace Belrotor.PcPos.Core
                 {
                     PosResult result;
                     byte[] cprotocolMessage = new byte[0];
-                    var setup = SendMessage(cprotocolMessage, PacketType.Inm, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var setup = SendMessage(cprotocolMessage, PacketType.INM, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     setup.Wait();
                     if (setup.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -517,7 +517,7 @@ namespace Belrotor.PcPos.Core
                     }
                     cprotocolMessage = RequestFoodBasketDetailes.SerializeRequestData();
                     // The basket request is framed as BelrotorV2.
-                    var resp = SendMessage(cprotocolMessage, PacketType.Request, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
+                    var resp = SendMessage(cprotocolMessage, PacketType.REQ, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
                     resp.Wait();
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -605,7 +605,7 @@ namespace Belrotor.PcPos.Core
                 {
                     List<PosLogResult> result;
                     byte[] cProtocolMessage = new byte[0];
-                    var setup = SendMessage(cProtocolMessage, PacketType.Inm, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var setup = SendMessage(cProtocolMessage, PacketType.INM, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     setup.Wait();
                     if (setup.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -628,7 +628,7 @@ namespace Belrotor.PcPos.Core
                         return new Tuple<FrameExchangeResponse, List<PosLogResult>>(setup.Result.Item1, null);
                     }
                     cProtocolMessage = RequestTransactionLogDetailes.SerializeRequestData();
-                    var resp = SendMessage(cProtocolMessage, PacketType.Request, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
+                    var resp = SendMessage(cProtocolMessage, PacketType.REQ, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
                     resp.Wait();
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -726,7 +726,7 @@ namespace Belrotor.PcPos.Core
                 {
                     PosDevice result;
                     byte[] cprotocolMessage = new byte[0];
-                    var setup = SendMessage(cprotocolMessage, PacketType.Inm, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
+                    var setup = SendMessage(cprotocolMessage, PacketType.INM, pPcPosStream, pCancel, pConnectionType, FrameVersion.Belrotor);
                     setup.Wait();
                     if (setup.Result.Item1 != FrameExchangeResponse.Success)
                     {
@@ -752,7 +752,7 @@ namespace Belrotor.PcPos.Core
                         return new Tuple<FrameExchangeResponse, PosDevice>(setup.Result.Item1, null);
                     }
                     cprotocolMessage = RequestPosDeviceInfoDetailes.SerializeRequestData();
-                    var resp = SendMessage(cprotocolMessage, PacketType.Request, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
+                    var resp = SendMessage(cprotocolMessage, PacketType.REQ, pPcPosStream, pCancel, pConnectionType, FrameVersion.BelrotorV2);
                     resp.Wait();
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {

@@ -40,19 +40,19 @@ public class PcPosMessage : IDisposable
 			var data = Utility.SkipWhile(InBuffer, value => value != 2);
 			ReceiveMessage.AddRange(data);
             if (ReceiveMessage.Count == 0){
-				return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, (new byte[0]));
+				return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unknown, (new byte[0]));
 			}       
 
 			if (int.TryParse(Encoding.ASCII.GetString(ReceiveMessage.GetRange(FramePduLen.Header, FramePduLen.Length).ToArray()), out length))
             {
 				if (!ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length + length - FramePduLen.Footer - FramePduLen.Lrc, FramePduLen.Footer).ToArray().GetValue(0).Equals((byte)3))
                 {
-					return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgFooterError, PacketType.Unkonwn, (new byte[0]));
+					return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgFooterError, PacketType.Unknown, (new byte[0]));
 				}
 
 				if (!ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length + length - FramePduLen.Footer, FramePduLen.Lrc).ToArray().GetValue(0).Equals(CalLrc(ReceiveMessage.GetRange(FramePduLen.Header, length + FramePduLen.Length - FramePduLen.Lrc - FramePduLen.Footer).ToArray())))
 				{
-					return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgLrcError, PacketType.Unkonwn, (new byte[0]));
+					return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgLrcError, PacketType.Unknown, (new byte[0]));
 				}
 
 				List<byte> VersionMessage = ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length, FramePduLen.Version);
@@ -74,28 +74,28 @@ public class PcPosMessage : IDisposable
 				switch ((byte)TypeMessage.ToArray().GetValue(0))
 				{
 					case 6:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Ack, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.ACK, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
 					case 21:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Nack, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.NAK, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 3:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Etx, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 2:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Stx, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 241:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Inm, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.INM, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 25:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Request, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.REQ, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					case 26:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Response, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.RES, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
 					case 4:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Eot, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.EOT, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					default:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unkonwn, (new byte[0]));
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unknown, (new byte[0]));
 				}
 			}
 			else
 			{
-				return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgLenError, PacketType.Unkonwn, (new byte[0]));
+				return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgLenError, PacketType.Unknown, (new byte[0]));
 			}
 
 		}
@@ -368,17 +368,17 @@ public class PcPosMessage : IDisposable
 						if (receivejob.Wait(Timeout[i], Cancel))
 						{
 							var message = CheckPcPosFrame(ReceiveBuffer);
-							if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.Ack)
+							if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.ACK)
 							{
 								Logger.Info("Sending data Compeleted (code=4).");
 								return new Tuple<FrameExchangeResponse, byte[]>(FrameExchangeResponse.Success, ReceiveBuffer);
 							}
-							else if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.Eot)
+							else if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.EOT)
 							{
 								Logger.Error("Sending data faulted or canceled by remote (code=3).");
 								return new Tuple<FrameExchangeResponse, byte[]>(FrameExchangeResponse.CanceledByRemote, ReceiveBuffer);
 							}
-							else if (message.Item1 == PacketError.MsgSyncError && message.Item2 == PacketType.Unkonwn)
+							else if (message.Item1 == PacketError.MsgSyncError && message.Item2 == PacketType.Unknown)
 							{
 								Logger.Error("Sending data faulted (code=5).");
 								receivejob.Cancel();
@@ -466,9 +466,9 @@ public class PcPosMessage : IDisposable
 					if (receivejob.Wait(Timeout[i], Cancel))
 					{
 						var message = CheckPcPosFrame(ReceiveBuffer);
-						if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.Response)
+						if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.RES)
 						{
-							byte[] MessageAck = CreatePcPosFrame(new byte[0], PacketType.Ack, PosSerialNo, PcPosMessageVersion);
+							byte[] MessageAck = CreatePcPosFrame(new byte[0], PacketType.ACK, PosSerialNo, PcPosMessageVersion);
 							if (Job.Run(() =>
 											{
 												if (connectionType == PcPosConnectionType.Lan)
@@ -487,14 +487,14 @@ public class PcPosMessage : IDisposable
 
 							continue;
 						}
-						else if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.Eot)
+						else if (message.Item1 == PacketError.MsgSuccessError && message.Item2 == PacketType.EOT)
 						{
 							Logger.Error("Receiving data faulted or canceled by remote (code=3).");
 							return new Tuple<FrameExchangeResponse, byte[]>(FrameExchangeResponse.CanceledByRemote, message.Item3);
 						}
 						else
 						{
-							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.Nack, PosSerialNo, PcPosMessageVersion);
+							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.NAK, PosSerialNo, PcPosMessageVersion);
 							Job.Run(() =>
 							{
 								if (connectionType == PcPosConnectionType.Lan)
@@ -524,12 +524,12 @@ public class PcPosMessage : IDisposable
 						else if (receivejob.IsTimeOut)
 						{
 							Logger.Warn("Receiving data timed out.");
-							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.Nack, PosSerialNo, PcPosMessageVersion);
+							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.NAK, PosSerialNo, PcPosMessageVersion);
 							Job.Run(() => stream.Write(MessageNack, 0, MessageNack.Length), "Receive:Stream.Write").Wait(Timeout[i], Cancel);
 						}
 						else
 						{
-							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.Nack, PosSerialNo, PcPosMessageVersion);
+							byte[] MessageNack = CreatePcPosFrame(new byte[0], PacketType.NAK, PosSerialNo, PcPosMessageVersion);
 							Logger.Warn("Other fault occured.");
 							Logger.Info(MessageNack);
 							Job.Run(() => stream.Write(MessageNack, 0, MessageNack.Length), "Receive:Stream.Write").Wait(Timeout[i], Cancel);

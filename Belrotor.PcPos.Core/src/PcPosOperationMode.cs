@@ -1,12 +1,11 @@
 namespace Belrotor.PcPos.Core
 {
     /// <summary>
-    /// Whether a search blocks until it ends (Normal, also named Synchronous) or returns at once.
+    /// Whether a search blocks until it ends (Synchronous) or returns at once.
     /// </summary>
     public enum PcPosOperationMode
     {
-        Normal = 0,
-        Synchronous = Normal,
+        Synchronous = 0,
         Async = 1
     }
 }

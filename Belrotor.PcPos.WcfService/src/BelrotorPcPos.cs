@@ -109,7 +109,7 @@ namespace Belrotor.PcPos.WcfService
                         {
                             pPcPos.DeviceType = posDeviceType;
                             pPcPos.ComPortName = pBaseInputData.SerialPort;
-                            pPcPos.ConnectionType = PcPosConnectionType.SerialPort;
+                            pPcPos.ConnectionType = PcPosConnectionType.Serial;
                         }
                         else
                             throw new PcPosBadInputException("انتخاب پورت سریال ارتباطی   مورد نظر الزامیست.", BelrotorErrorCodes.ComPortNameIsMandatory);
@@ -140,7 +140,7 @@ namespace Belrotor.PcPos.WcfService
                             pPcPos.DeviceType = posDeviceType;
                             pPcPos.IP = pBaseInputData.DeviceIp;
                             pPcPos.Port = Convert.ToInt32(pBaseInputData.DevicePort);
-                            pPcPos.ConnectionType = PcPosConnectionType.LAN;
+                            pPcPos.ConnectionType = PcPosConnectionType.Lan;
                         }
                         else
                             throw new PcPosBadInputException("انتخاب پوز مورد نظر (ورود آی پی و پورت ) الزامیست.", BelrotorErrorCodes.PortIsMandatory);
@@ -171,7 +171,7 @@ namespace Belrotor.PcPos.WcfService
                     {
                         pPcPos.DeviceType = posDeviceType;
                         pPcPos.ComPortName = pBaseInputData.SerialPort;
-                        pPcPos.ConnectionType = PcPosConnectionType.SerialPort;
+                        pPcPos.ConnectionType = PcPosConnectionType.Serial;
                     }
                     else
                         throw new PcPosBadInputException("انتخاب پورت سریال ارتباطی   مورد نظر الزامیست.", BelrotorErrorCodes.ComPortNameIsMandatory);
@@ -202,7 +202,7 @@ namespace Belrotor.PcPos.WcfService
                         pPcPos.DeviceType = posDeviceType;
                         pPcPos.IP = pBaseInputData.DeviceIp;
                         pPcPos.Port = Convert.ToInt32(pBaseInputData.DevicePort);
-                        pPcPos.ConnectionType = PcPosConnectionType.LAN;
+                        pPcPos.ConnectionType = PcPosConnectionType.Lan;
                     }
                     else
                         throw new PcPosBadInputException("انتخاب پوز مورد نظر (ورود آی پی و پورت ) الزامیست.", BelrotorErrorCodes.PortIsMandatory);
@@ -272,7 +272,7 @@ namespace Belrotor.PcPos.WcfService
                     HandleCustomSession(pInputData, out pcPos);
 
                 //set serial port parameters
-                if (pcPos.ConnectionType == PcPosConnectionType.SerialPort)
+                if (pcPos.ConnectionType == PcPosConnectionType.Serial)
                 {
                     var serialPortElement = GetSettings().First(c => c.Name.Equals("default", StringComparison.InvariantCultureIgnoreCase));
 
@@ -321,7 +321,7 @@ namespace Belrotor.PcPos.WcfService
                         pcPos.IP = pInputData.DeviceIp;
                         pcPos.Port = Convert.ToInt32(pInputData.DevicePort);
 
-                        pcPos.ConnectionType = PcPosConnectionType.LAN;
+                        pcPos.ConnectionType = PcPosConnectionType.Lan;
                     }
                     else
                         throw new PcPosBadInputException("انتخاب پوز مورد نظر الزامیست.", BelrotorErrorCodes.IpAddressIsMandatory);
@@ -331,7 +331,7 @@ namespace Belrotor.PcPos.WcfService
                     if (!string.IsNullOrEmpty(pInputData.SerialPort))
                     {
                         pcPos.ComPortName = pInputData.SerialPort;
-                        pcPos.ConnectionType = PcPosConnectionType.SerialPort;
+                        pcPos.ConnectionType = PcPosConnectionType.Serial;
                         pcPos.RetryTimeOut = new[] { 5000, 5000, 5000 };
                         pcPos.ResponseTimeOut = new[] { 180000, 5000, 5000 };
                     }
@@ -421,7 +421,7 @@ namespace Belrotor.PcPos.WcfService
                         {
                             port = port == 0 ? 100 : port;
                             //search lan
-                            var pDevices = new PcPosDiscovery().SearchPcPos(port, timeout, PcPosOperationMode.Normal, null).ToList();
+                            var pDevices = new PcPosDiscovery().SearchPcPos(port, timeout, PcPosOperationMode.Synchronous, null).ToList();
 
                             pDevices.ForEach(device =>
                         {
@@ -456,7 +456,7 @@ namespace Belrotor.PcPos.WcfService
                             var pcPos = new PcPosBusiness
                             {
                                 ComPortName = comPort,
-                                ConnectionType = PcPosConnectionType.SerialPort,
+                                ConnectionType = PcPosConnectionType.Serial,
                             };
 
                             pcPos.ResponseTimeOut = pcPos.RetryTimeOut = new[] { 5000, 2000, 2000 };
@@ -733,7 +733,7 @@ namespace Belrotor.PcPos.WcfService
                     {
                         if (customAcccount)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.ModeB, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.PercentOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -754,7 +754,7 @@ namespace Belrotor.PcPos.WcfService
                         }
                         else
                         {
-                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.ModeB, out errCode))
+                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.PercentOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -778,7 +778,7 @@ namespace Belrotor.PcPos.WcfService
                     {
                         if (customAcccount)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.ModeC, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.AmountOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -799,7 +799,7 @@ namespace Belrotor.PcPos.WcfService
                         }
                         else
                         {
-                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.ModeC, out errCode))
+                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.AmountOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -823,7 +823,7 @@ namespace Belrotor.PcPos.WcfService
                     {
                         if (customAcccount)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.ModeD, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.PercentNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -844,7 +844,7 @@ namespace Belrotor.PcPos.WcfService
                         }
                         else
                         {
-                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.ModeD, out errCode))
+                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.PercentNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -868,7 +868,7 @@ namespace Belrotor.PcPos.WcfService
                     {
                         if (customAcccount)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.ModeE, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.AmountNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -889,7 +889,7 @@ namespace Belrotor.PcPos.WcfService
                         }
                         else
                         {
-                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.ModeE, out errCode))
+                            if (!pcPos.SetMultiAccountData(accounts, MultiAccountMode.AmountNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {

@@ -103,7 +103,7 @@ namespace PcPosActivex
                         _pcPos.ConnectionType = PcPosConnectionType.Serial;
                         break;
                     case 1:
-                        _pcPos.ConnectionType = PcPosConnectionType.Ethernet;
+                        _pcPos.ConnectionType = PcPosConnectionType.Lan;
                         break;
                 }
             }
@@ -554,7 +554,7 @@ namespace PcPosActivex
         {
             try
             {
-                _pcPos.DeviceType = Belrotor.PcPos.Core.DeviceType.SerialPort;
+                _pcPos.DeviceType = Belrotor.PcPos.Core.DeviceType.Magic;
                 _pcPos.ComPortName = _pcPos.ComPortName;
                 _pcPos.AsyncSaleTransaction();
             }
@@ -579,7 +579,7 @@ namespace PcPosActivex
                 magicData.MerchantId = merchantId;
 
                 _pcPos.MagicData = magicData;
-                _pcPos.DeviceType = Belrotor.PcPos.Core.DeviceType.SerialPort;
+                _pcPos.DeviceType = Belrotor.PcPos.Core.DeviceType.Magic;
                 _pcPos.ComPortName = _pcPos.ComPortName;
                 _pcPos.MagicInquiry(rrn);
             }

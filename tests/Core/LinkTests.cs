@@ -22,7 +22,7 @@ namespace Belrotor.PcPos.Tests.Core
             var terminal = listener.AcceptTcpClient();
             var message = new PcPosMessage();
             var payload = Encoding.ASCII.GetBytes("0000603799**7890");
-            var frame = message.CreatePcPosFrame(payload, PacketType.Response, "", FrameVersion.Belrotor);
+            var frame = message.CreatePcPosFrame(payload, PacketType.RES, "", FrameVersion.Belrotor);
             frame[6] = (byte)'3';
             frame[frame.Length - 1] = (byte)(frame.Skip(1).Take(frame.Length - 3).Aggregate(0, (lrc, b) => lrc ^ b) ^ 3);
 

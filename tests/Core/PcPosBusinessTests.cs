@@ -186,12 +186,12 @@ namespace Belrotor.PcPos.Tests.Core
             {
                 new MultiAccountPosDividerEx { Iban = "IR340170000000110000000002", Value = "60" },
                 new MultiAccountPosDividerEx { Iban = "IR120170000000110000000001", Value = "40" }
-            }, MultiAccountMode.ModeB, out var errorCode);
+            }, MultiAccountMode.PercentOld, out var errorCode);
             var result = business.SyncSaleTransaction();
             var unknown = business.SetMultiAccountData("12345678", "123456789012345", new List<MultiAccountPosDividerEx>
             {
                 new MultiAccountPosDividerEx { Iban = "IR990170000000110000000009", Value = "100" }
-            }, MultiAccountMode.ModeB, out var unknownErrorCode);
+            }, MultiAccountMode.PercentOld, out var unknownErrorCode);
 
             Assert.True(set);
             Assert.Equal(0, errorCode);
