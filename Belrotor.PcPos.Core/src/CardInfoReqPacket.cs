@@ -16,7 +16,7 @@ namespace Belrotor.PcPos.Core
         public CardInfoReqPacket()
             : base()
         {
-            base.FunctionCode = "0003";
+            base.FunctionCode = FunctionCodeV1.CardInfoReq;
         }
 
         #endregion

@@ -96,7 +96,7 @@ namespace Belrotor.PcPos.Core
                     req.SetVersion(FrameVersion.BelrotorV2);
                     req.SetSerialNo(serialNo);
                     // Function code "0005" selects the device-details request.
-                    req.SetFunctionCode("0005");
+                    req.SetFunctionCode(FunctionCodeV1.PosDeviceInfoReq);
 
                     buffer = req.Transmit(this, orderId, out length);
                     if (State == PacketType.ACK)

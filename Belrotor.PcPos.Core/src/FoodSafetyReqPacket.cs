@@ -24,7 +24,7 @@ namespace Belrotor.PcPos.Core
 
         public FoodSafetyReqPacket()
         {
-            this.FunctionCode = "0009";
+            this.FunctionCode = FunctionCodeV1.FoodSafetyReq;
         }
 
         public string Amount

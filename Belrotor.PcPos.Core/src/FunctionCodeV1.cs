@@ -10,8 +10,8 @@ namespace Belrotor.PcPos.Core
         public const string TransactionReportRes = "0002";
         public const string CardInfoReq = "0003";
         public const string CardInfoRes = "0004";
-        public const string PosDeiveInfoReq = "0005";
-        public const string PosDeiveInfoRes = "0006";
+        public const string PosDeviceInfoReq = "0005";
+        public const string PosDeviceInfoRes = "0006";
         public const string CommodityBasketReq = "0007";
         public const string CommodityBasketRes = "0008";
         public const string FoodSafetyReq = "0009";

@@ -480,7 +480,7 @@ namespace Belrotor.PcPos.Core
                     }
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestCardInfo");
         }
 
         /// <summary>
@@ -587,7 +587,7 @@ namespace Belrotor.PcPos.Core
                     }
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestFoodBasket");
         }
 
         /// <summary>
@@ -612,12 +612,12 @@ namespace Belrotor.PcPos.Core
                         // The callback gets an empty list, never null. The returned tuple carries
                         // null for this failure.
                         result = new List<PosLogResult>();
-                        PosLogsResult posengResult = new PosLogsResult(result)
+                        PosLogsResult logsResult = new PosLogsResult(result)
                         {
                             PcPosStatusCode = (int)setup.Result.Item1,
                             OrderId = pOrderId
                         };
-                        pDelegate?.Invoke(this, posengResult);
+                        pDelegate?.Invoke(this, logsResult);
 
                         if (ConnectionType == PcPosConnectionType.Serial)
                         {
@@ -633,12 +633,12 @@ namespace Belrotor.PcPos.Core
                     if (resp.Result.Item1 != FrameExchangeResponse.Success)
                     {
                         result = new List<PosLogResult>();
-                        PosLogsResult posengResult = new PosLogsResult(result)
+                        PosLogsResult logsResult = new PosLogsResult(result)
                         {
                             PcPosStatusCode = (int)resp.Result.Item1,
                             OrderId = pOrderId
                         };
-                        pDelegate?.Invoke(this, posengResult);
+                        pDelegate?.Invoke(this, logsResult);
 
                         if (ConnectionType == PcPosConnectionType.Serial)
                         {
@@ -656,14 +656,14 @@ namespace Belrotor.PcPos.Core
                         // On a receive failure both the callback and the returned tuple get the
                         // same empty list.
                         result = new List<PosLogResult>();
-                        PosLogsResult posengResult = new PosLogsResult(result)
+                        PosLogsResult logsResult = new PosLogsResult(result)
                         {
                             PcPosStatusCode = (int)rec.Result.Item1,
                             OrderId = pOrderId
                         };
                         if (pDelegate != null)
                         {
-                            pDelegate(this, posengResult);
+                            pDelegate(this, logsResult);
                             if (rec.Result.Item1 == FrameExchangeResponse.CanceledByClient)
                             {
                                 var disconnectFromPos = DisconnectFromPos(pOrderId, pPcPosStream, pTimeout,
@@ -708,7 +708,7 @@ namespace Belrotor.PcPos.Core
                     }
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestTransactionV1");
         }
 
         /// <summary>
@@ -831,7 +831,7 @@ namespace Belrotor.PcPos.Core
                     }
                     throw;
                 }
-            }, "RequestTransaction");
+            }, "RequestPosDeviceInfo");
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace Belrotor.PcPos.Core
             }
         }
 
-        public void AborSearchOperation()
+        public void AbortSearchOperation()
         {
             _cancelSearch?.Cancel();
         }
@@ -333,7 +333,7 @@ namespace Belrotor.PcPos.Core
                     e.LogPcPos();
                     return finalResult.Distinct();
                 }
-            }, "SearchPcPosByMerchant");
+            }, "SearchPcPosByMerchantId");
            
             
             if (asyncType==PcPosOperationMode.Async)

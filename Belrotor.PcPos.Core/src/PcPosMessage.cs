@@ -23,7 +23,7 @@ public class PcPosMessage : IDisposable
     private TcpClient Connection = null;
 	public String PosSerialNo;
 	public FrameVersion PcPosMessageVersion;
-	public Boolean IsHnadShakeOn { get; set; }
+	public Boolean IsHandShakeOn { get; set; }
 
 	public PcPosMessage()
 	{
@@ -59,11 +59,11 @@ public class PcPosMessage : IDisposable
 
 				if (!Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(((int)FrameVersion.Khadamat).ToString("d").PadLeft(FramePduLen.Version, '0')))
 				{
-					IsHnadShakeOn = true;
+					IsHandShakeOn = true;
 				}
 				else if (Encoding.ASCII.GetString(VersionMessage.ToArray()).Equals(((int)FrameVersion.Khadamat).ToString("d").PadLeft(FramePduLen.Version, '0')))
 				{
-					IsHnadShakeOn = false;
+					IsHandShakeOn = false;
 				}
 
 				List<byte> TypeMessage = ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version, FramePduLen.PacketType);
@@ -175,16 +175,16 @@ public class PcPosMessage : IDisposable
 				des.Mode = CipherMode.ECB;
 				des.Padding = PaddingMode.Zeros;
 
-				byte[] decodedData = des.CreateEncryptor().TransformFinalBlock(SendMessage.ToArray(), 0,
+				byte[] encryptedData = des.CreateEncryptor().TransformFinalBlock(SendMessage.ToArray(), 0,
 				SendMessage.ToArray().Length);
 
 				MessageByte.Add((byte)2);
-				MessageByte.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + decodedData.Length).ToString().PadLeft(FramePduLen.Length, '0')));
+				MessageByte.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + encryptedData.Length).ToString().PadLeft(FramePduLen.Length, '0')));
 				MessageByte.AddRange(Encoding.ASCII.GetBytes(((int)version).ToString("d").PadLeft(FramePduLen.Version, '0')));
 				MessageByte.Add((byte)type);
-				MessageByte.AddRange(decodedData);
+				MessageByte.AddRange(encryptedData);
 				MessageByte.Add((byte)3);
-				MessageByte.Add(CalLrc(MessageByte.GetRange(FramePduLen.Header, FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType + decodedData.Length).ToArray()));
+				MessageByte.Add(CalLrc(MessageByte.GetRange(FramePduLen.Header, FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType + encryptedData.Length).ToArray()));
 
 				return MessageByte.ToArray();
 			}

@@ -22,7 +22,7 @@ namespace Belrotor.PcPos.Core
 
         public PosDeviceInfoReq()
         {
-            FunctionCode = "0005";
+            FunctionCode = FunctionCodeV1.PosDeviceInfoReq;
         }
         public override byte[] SerializeRequestData()
         {

@@ -52,7 +52,7 @@ namespace Belrotor.PcPos.Core
         List<char> bytesAsList = new List<char>();
         var index = 0;
         bytesAsList.AddRange(Encoding.ASCII.GetChars(buffer));
-        var funcionCode = new String(bytesAsList.GetRange(index, 4).ToArray()).TrimEnd('\0');
+        var functionCode = new String(bytesAsList.GetRange(index, 4).ToArray()).TrimEnd('\0');
         index += 4;
         var lengthString3 = new String(bytesAsList.GetRange(index, 3).ToArray()).TrimEnd('\0');
         index += 3;
@@ -87,7 +87,7 @@ namespace Belrotor.PcPos.Core
             index += 2;
             // The 2-digit length prefix and then the order id are read only for "0014". For
             // example, "03XYZ" gives "XYZ" and moves index on by 5.
-            if (funcionCode == "0014") {
+            if (functionCode == FunctionCodeV1.TransactionReportResV2) {
               int lengthOfOrderId = int.Parse(new String(bytesAsList.GetRange(index, 2).ToArray()).TrimEnd('\0'));
               index += 2;
               posReport.OrderId = new String(bytesAsList.GetRange(index, lengthOfOrderId).ToArray()).TrimEnd('\0');
@@ -141,7 +141,7 @@ namespace Belrotor.PcPos.Core
           msg.SetVersion(FrameVersion.BelrotorV2);
           msg.SetDllVersion(DllVersion);
           msg.SetSerialNo(serialNo);
-          msg.SetFunctionCode("0001");
+          msg.SetFunctionCode(FunctionCodeV1.TransactionReportReq);
           msg.SetReportData(ReportParam);
           buffer = msg.Transmit(this, orderId, out result);
           if (State == PacketType.ACK) {

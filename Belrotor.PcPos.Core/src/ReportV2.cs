@@ -173,7 +173,7 @@ namespace Belrotor.PcPos.Core
                     sendPacket.SetVersion(FrameVersion.BelrotorV2);
                     sendPacket.SetDllVersion(DllVersion);
                     sendPacket.SetSerialNo(serialNo);
-                    sendPacket.SetFunctionCode("0013");
+                    sendPacket.SetFunctionCode(FunctionCodeV1.TransactionReportReqV2);
                     sendPacket.SetReportData(ReportParam);
 
                     buf = sendPacket.Transmit(this, orderId, out pcPosStatusCode);

@@ -41,7 +41,7 @@ namespace Belrotor.PcPos.Core {
         List<char> bytesAsList = new List<char>();
         var index = 0;
         bytesAsList.AddRange(Encoding.ASCII.GetChars(buffer));
-        var funcionCode = new String(bytesAsList.GetRange(index, 4).ToArray()).TrimEnd('\0');
+        var functionCode = new String(bytesAsList.GetRange(index, 4).ToArray()).TrimEnd('\0');
         index += 4;
         var lengthString3 = new String(bytesAsList.GetRange(index, 3).ToArray()).TrimEnd('\0');
         index += 3;
@@ -151,7 +151,7 @@ namespace Belrotor.PcPos.Core {
           msg.SetVersion(FrameVersion.BelrotorV2);
           msg.SetDllVersion(DllVersion);
           msg.SetSerialNo(serialNo);
-          msg.SetFunctionCode("0015");
+          msg.SetFunctionCode(FunctionCodeV1.SearchByOrderIdReqV2);
           msg.SetSearchParam(SearchData);
           buffer = msg.Transmit(this, orderId, out result);
           if (State == PacketType.ACK) {

@@ -612,7 +612,7 @@ namespace Belrotor.PcPos.Core
         /// </summary>
         internal override PosResult Perform(string serialNo, string orderId)
         {
-            TransactionMessage eot;
+            TransactionMessage closingFrame;
             var message = new TransactionMessage();
             PosResult enquiryPosResults;
 
@@ -777,17 +777,17 @@ namespace Belrotor.PcPos.Core
                             {
                                 if (State == PacketType.RES || State == PacketType.ENQ)
                                 {
-                                    eot = PcPosBaseMessage.BuildACK(Modem, FrameVersion.Belrotor);
-                                    eot.Send();
-                                    Messages.Add(eot);
+                                    closingFrame = PcPosBaseMessage.BuildACK(Modem, FrameVersion.Belrotor);
+                                    closingFrame.Send();
+                                    Messages.Add(closingFrame);
                                 }
                                 else
                                 {
                                     if (Modem.HasTimeoutError)
                                     {
-                                        eot = PcPosBaseMessage.BuildEOT(Modem, FrameVersion.Belrotor);
-                                        eot.Send();
-                                        Messages.Add(eot);
+                                        closingFrame = PcPosBaseMessage.BuildEOT(Modem, FrameVersion.Belrotor);
+                                        closingFrame.Send();
+                                        Messages.Add(closingFrame);
                                     }
                                     else
                                     {
@@ -843,9 +843,9 @@ namespace Belrotor.PcPos.Core
                     return enquiryPosResults;
                 }
             }
-            catch (System.Net.Sockets.SocketException sex)
+            catch (System.Net.Sockets.SocketException sockEx)
             {
-                Utility.LogPcPos(sex);
+                Utility.LogPcPos(sockEx);
                 return new PosResult()
                 {
                     OrderId = orderId,

@@ -13,7 +13,7 @@ namespace Belrotor.PcPos.Core
 
         public TransactionLogReqPacket()
         {
-            FunctionCode = "0001";
+            FunctionCode = FunctionCodeV1.TransactionReportReq;
         }
 
         #region Fields
@@ -121,17 +121,17 @@ namespace Belrotor.PcPos.Core
                 chars.AddRange(Encoding.ASCII.GetChars(pResponse));
                 string str_RespCode = new string(chars.GetRange(currPos, 4).ToArray()).TrimEnd('\0');
                 currPos += 4;
-                string str_respLngth = new string(chars.GetRange(currPos, 3).ToArray()).TrimEnd('\0');
+                string str_respLength = new string(chars.GetRange(currPos, 3).ToArray()).TrimEnd('\0');
                 currPos += 3;
                 // Throws on a non-numeric length field, and the exception reaches the caller.
-                int respLngth = Int32.Parse(str_respLngth);
+                int respLength = Int32.Parse(str_respLength);
                 try
                 {
 
-                    // respLngth is compared with the absolute position, which includes the
+                    // respLength is compared with the absolute position, which includes the
                     // 7-character header. Each record is 60 characters (2+12+6+8+6+12+12+2). A
                     // partial trailing record makes GetRange throw.
-                    while (currPos < respLngth)
+                    while (currPos < respLength)
                     {
                         PosLogResult result = new PosLogResult();
 

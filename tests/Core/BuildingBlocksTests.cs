@@ -41,7 +41,7 @@ namespace Belrotor.PcPos.Tests.Core
             var fired = delayed.Token.WaitHandle.WaitOne(5000);
             source.Dispose();
             source.Dispose();
-            new PcPosDiscovery().AborSearchOperation();
+            new PcPosDiscovery().AbortSearchOperation();
 
             Assert.True(token.IsCancellationRequested);
             Assert.False(early);

@@ -35,7 +35,7 @@ namespace Belrotor.PcPos.Tests.Core
 
             Assert.Equal(FrameExchangeResponse.Success, receive.Result.Item1);
             Assert.Equal(payload, receive.Result.Item2);
-            Assert.False(message.IsHnadShakeOn);
+            Assert.False(message.IsHandShakeOn);
         }
 
         [Fact]

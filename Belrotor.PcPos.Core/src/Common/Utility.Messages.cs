@@ -64,9 +64,9 @@ namespace Belrotor.PcPos.Core.Common
             // rounds to 4.
             var half_input = Convert.ToInt32(Math.Round((input.Length / 2d)));
 
-            var nuber1 = GetStableHash(input.Substring(0, half_input));
-            var nuber2 = GetStableHash(input.Substring(half_input));
-            var result = nuber1.ToString() + nuber2.ToString();
+            var number1 = GetStableHash(input.Substring(0, half_input));
+            var number2 = GetStableHash(input.Substring(half_input));
+            var result = number1.ToString() + number2.ToString();
             return result;
 
         }
