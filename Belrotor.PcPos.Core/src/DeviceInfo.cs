@@ -73,7 +73,6 @@ namespace Belrotor.PcPos.Core
         /// </summary>
         internal override PosDevice Perform(String serialNo, string orderId = "")
         {
-            var response1 = new NonTransactionMessage();
             try
             {
                 CheckConfigPolicy();

@@ -6,8 +6,8 @@ namespace Belrotor.PcPos.Core
     public enum PacketType : byte
     {
         Unknown = 0,
-        Stx = 0x02,
-        Etx = 0x03,
+        STX = 0x02,
+        ETX = 0x03,
         EOT = 0x04,
         ENQ = 0x05,
         ACK = 0x06,

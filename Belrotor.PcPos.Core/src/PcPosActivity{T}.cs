@@ -90,8 +90,6 @@ namespace Belrotor.PcPos.Core
                         pcPosStatusCode = (int)PcPosResultCodes.BadPacket;
                         return posResult;
                     }
-                    var ver = Encoding.ASCII.GetString(byteArray.GetRange(FramePduLen.Header + FramePduLen.Length, FramePduLen.Version).ToArray());
-                    var isV2 = ver.Equals(Encoding.ASCII.GetString(new byte[] { 0x30, 0x30, 0x30 }));
                     var pktType = byteArray.GetRange(FramePduLen.Header + FramePduLen.Length + FramePduLen.Version, FramePduLen.PacketType);
                     var ptrStartIdx = FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType;
                     // Payload length is packetLen minus version, type, ETX and LRC. For example,
@@ -106,8 +104,8 @@ namespace Belrotor.PcPos.Core
                         case ByteSign.ACK ://0x06:
                         case ByteSign.ENQ://0x05:
                         case ByteSign.NAK://0x15:
-                        case 25:
-                        case 26:
+                        case (byte)PacketType.REQ:
+                        case (byte)PacketType.RES:
                         case ByteSign.REQ://0x02:
                         case ByteSign.LRC://0x03:
                         case ByteSign.UNK://0xf1:

@@ -124,7 +124,6 @@ namespace Belrotor.PcPos.Core
             {
                 try
                 {
-                    CultureInfo persianContext = new CultureInfo("fa-Ir");
                     PosResult result = null;
 
                     // Blocks this job until the connection attempt finishes.

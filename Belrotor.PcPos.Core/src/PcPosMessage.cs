@@ -37,7 +37,7 @@ public class PcPosMessage : IDisposable
 		{
 			int length = 0;
 			List<byte> ReceiveMessage = new List<byte>();
-			var data = Utility.SkipWhile(InBuffer, value => value != 2);
+			var data = Utility.SkipWhile(InBuffer, value => value != ByteSign.STX);
 			ReceiveMessage.AddRange(data);
             if (ReceiveMessage.Count == 0){
 				return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unknown, (new byte[0]));
@@ -45,7 +45,7 @@ public class PcPosMessage : IDisposable
 
 			if (int.TryParse(Encoding.ASCII.GetString(ReceiveMessage.GetRange(FramePduLen.Header, FramePduLen.Length).ToArray()), out length))
             {
-				if (!ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length + length - FramePduLen.Footer - FramePduLen.Lrc, FramePduLen.Footer).ToArray().GetValue(0).Equals((byte)3))
+				if (!ReceiveMessage.GetRange(FramePduLen.Header + FramePduLen.Length + length - FramePduLen.Footer - FramePduLen.Lrc, FramePduLen.Footer).ToArray().GetValue(0).Equals(ByteSign.ETX))
                 {
 					return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgFooterError, PacketType.Unknown, (new byte[0]));
 				}
@@ -73,21 +73,21 @@ public class PcPosMessage : IDisposable
 
 				switch ((byte)TypeMessage.ToArray().GetValue(0))
 				{
-					case 6:
+					case (byte)PacketType.ACK:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.ACK, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
-					case 21:
+					case (byte)PacketType.NAK:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.NAK, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
-					case 3:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Etx, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
-					case 2:
-						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.Stx, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
-					case 241:
+					case (byte)PacketType.ETX:
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.ETX, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+					case (byte)PacketType.STX:
+						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.STX, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
+					case (byte)PacketType.INM:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.INM, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
-					case 25:
+					case (byte)PacketType.REQ:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.REQ, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
-					case 26:
+					case (byte)PacketType.RES:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.RES, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.Lrc - FramePduLen.Footer - FramePduLen.Version - FramePduLen.PacketType)).ToArray());
-					case 4:
+					case (byte)PacketType.EOT:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSuccessError, PacketType.EOT, ReceiveMessage.GetRange((FramePduLen.Header + FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType), (length - FramePduLen.PacketType - FramePduLen.Version)).ToArray());
 					default:
 						return new Tuple<PacketError, PacketType, byte[]>(PacketError.MsgSyncError, PacketType.Unknown, (new byte[0]));
@@ -135,7 +135,7 @@ public class PcPosMessage : IDisposable
 			{
 				LRC = (byte)(LRC ^ (byte)Buffer.GetValue(i));
 			}
-			LRC = (byte)(LRC ^ 3);
+			LRC = (byte)(LRC ^ ByteSign.ETX);
 			return (byte)(LRC & 0xFF);
 		}
 		catch (Exception ex)
@@ -155,7 +155,6 @@ public class PcPosMessage : IDisposable
 			List<byte> SendMessage = new List<byte>();
 			byte[] Key = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 0x0B, 0x0C, 0x0D, 0x0E, 0x0F, 0x10 };
 			List<byte> MessageByte = new List<byte>();
-			List<byte> DataEncypted = new List<byte>();
 
 
 			if (version.Equals(FrameVersion.BelrotorEncryption))
@@ -178,35 +177,35 @@ public class PcPosMessage : IDisposable
 				byte[] encryptedData = des.CreateEncryptor().TransformFinalBlock(SendMessage.ToArray(), 0,
 				SendMessage.ToArray().Length);
 
-				MessageByte.Add((byte)2);
+				MessageByte.Add(ByteSign.STX);
 				MessageByte.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + encryptedData.Length).ToString().PadLeft(FramePduLen.Length, '0')));
 				MessageByte.AddRange(Encoding.ASCII.GetBytes(((int)version).ToString("d").PadLeft(FramePduLen.Version, '0')));
 				MessageByte.Add((byte)type);
 				MessageByte.AddRange(encryptedData);
-				MessageByte.Add((byte)3);
+				MessageByte.Add(ByteSign.ETX);
 				MessageByte.Add(CalLrc(MessageByte.GetRange(FramePduLen.Header, FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType + encryptedData.Length).ToArray()));
 
 				return MessageByte.ToArray();
 			}
 			else if (version.Equals(FrameVersion.Belrotor))
 			{
-				MessageByte.Add((byte)2);
+				MessageByte.Add(ByteSign.STX);
 				MessageByte.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, '0')));
 				MessageByte.AddRange(Encoding.ASCII.GetBytes(((int)version).ToString("d").PadLeft(FramePduLen.Version, '0')));
 				MessageByte.Add((byte)type);
 				MessageByte.AddRange(inBuffer);
-				MessageByte.Add((byte)3);
+				MessageByte.Add(ByteSign.ETX);
 				MessageByte.Add(CalLrc(MessageByte.GetRange(FramePduLen.Header, FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType + inBuffer.Length).ToArray()));
 				return MessageByte.ToArray();
 			}
 			else if (version.Equals(FrameVersion.BelrotorV2))
 			{
-				MessageByte.Add((byte)2);
+				MessageByte.Add(ByteSign.STX);
 				MessageByte.AddRange(Encoding.ASCII.GetBytes((FramePduLen.Version + FramePduLen.Lrc + FramePduLen.Footer + FramePduLen.Footer + inBuffer.Length).ToString().PadLeft(FramePduLen.Length, '0')));
 				MessageByte.AddRange(Encoding.ASCII.GetBytes(((int)version).ToString("d").PadLeft(FramePduLen.Version, '0')));
 				MessageByte.Add((byte)type);
 				MessageByte.AddRange(inBuffer);
-				MessageByte.Add((byte)3);
+				MessageByte.Add(ByteSign.ETX);
 				MessageByte.Add(CalLrc(MessageByte.GetRange(FramePduLen.Header, FramePduLen.Length + FramePduLen.Version + FramePduLen.PacketType + inBuffer.Length).ToArray()));
 				return MessageByte.ToArray();
 			}
@@ -331,9 +330,6 @@ public class PcPosMessage : IDisposable
     public Job<Tuple<FrameExchangeResponse, byte[]>> Send(Stream stream, byte[] SendBuffer, int[] Timeout, JobCancellationTokenSource Cancel, PcPosConnectionType connectionType, Boolean Ack = true)
     {
         byte[] ReceiveBuffer = new byte[1024];
-        byte[] DecryptBuffer = new byte[1024];
-        List<byte> DataReceived = new List<byte>();
-        ManualResetEvent doneEvent = new ManualResetEvent(false);
 
         return Job.Run(() =>
         {
@@ -435,7 +431,6 @@ public class PcPosMessage : IDisposable
     public Job<Tuple<FrameExchangeResponse, byte[]>> Receive(Stream stream, int[] Timeout, JobCancellationTokenSource Cancel, PcPosConnectionType connectionType)
     {
         byte[] ReceiveBuffer = new byte[2048];
-        List<byte> DataReceived = new List<byte>();
 
         return Job.Run(() =>
         {

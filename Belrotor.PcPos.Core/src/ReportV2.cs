@@ -167,7 +167,6 @@ namespace Belrotor.PcPos.Core
                 var buf = PcPosBaseMessage.BuildINM(Modem, FrameVersion.Belrotor).Transmit(this, orderId, out pcPosStatusCode);
                 if (State == PacketType.ACK)
                 {
-                    var nonTransactionMsg = new NonTransactionMessage();
                     var sendPacket = new NonTransactionMessage();
                     sendPacket.SetPacketType(PacketType.REQ);
                     sendPacket.SetVersion(FrameVersion.BelrotorV2);

@@ -378,16 +378,12 @@ namespace Belrotor.PcPos.Core
                     throw new PcPosBadInputException("merchantId", BelrotorErrorCodes.InvalidAccountId);
                 }
 
-                var getRowNoRequest =
-                    "{\"inp_TerminalId\":\"{0}\",\"inp_Acq\":\"{1}\",\"ibans\":[\"IR000000000000000000000000\"]}";
-
                 var multiAccountPosDividers = new List<MultiAccountPosDivider>();
                 var ibans = new List<string>();
                 multiAccountValueEx.ForEach(mv => { ibans.Add(mv.Iban); });
 
 
-                // The literal assigned above is always replaced by this serialized request.
-                getRowNoRequest = JsonConvert.SerializeObject(
+                var getRowNoRequest = JsonConvert.SerializeObject(
                     new IbanRowNumberRequest
                     {
                         inp_Acq = merchantId,
