@@ -87,8 +87,8 @@ namespace Belrotor.PcPos.Core.RPcPos
             {
                 if(TransactionDictionary==null)
                     return new T();
-                Dictionary<string, object> transScenDic=new Dictionary<string, object>();
-                object value = new object();
+                Dictionary<string, object> transScenDic;
+                object value;
                 // When the scenario is absent TryGetValue sets transScenDic to null, and the next
                 // line throws into the catch.
                 TransactionDictionary.TryGetValue(pScenario.ToString(), out transScenDic);

@@ -90,13 +90,12 @@ namespace Belrotor.PcPos.Core
 
         #region Constructor
 
-        public SerialModem(DeviceType deviceType, string portName, int? timeout = (int)5000, int ttd = 1)
+        public SerialModem(DeviceType deviceType, string portName, int? timeout = 5000, int ttd = 1)
         {
             MediaType = PcPosConnectionType.Serial;
             // Connection is always null when a constructor runs, so this branch always runs.
             if (Connection == null || !Connection.PortName.Equals(portName) || isDisposed)
             {
-                Connection = null;
                 Connection = new SerialPort(portName);
                 Connection.Disposed += Connection_Disposed;
                 Connection.DataReceived += Connection_DataReceived;

@@ -145,8 +145,8 @@ namespace Belrotor.PcPos.Core.Models.Configurations
                 CheckConfigChanges();
                 if (TransactionDictionary == null)
                     return new T();
-                Dictionary<string, object> ScenarioDictionary = new Dictionary<string, object>();
-                object objRes = new object();
+                Dictionary<string, object> ScenarioDictionary;
+                object objRes;
                 TransactionDictionary.TryGetValue(pScenario.ToString(), out ScenarioDictionary);
                 if (ScenarioDictionary == null)
                     return new T();
