@@ -139,7 +139,7 @@ namespace PcPosActivex
             {
                 try
                 {
-                    return string.Join(",", Array.ConvertAll(_pcPos.RetryTimeOut, IntArrayToStringArray));
+                    return string.Join(",", Array.ConvertAll(_pcPos.RetryTimeOut, IntToString));
                 }
                 catch (Exception)
                 {
@@ -151,7 +151,7 @@ namespace PcPosActivex
                 try
                 {
                     var retryTimeOut = value.Split(',');
-                    _pcPos.RetryTimeOut = Array.ConvertAll(retryTimeOut, ArrayStringToIntArray);
+                    _pcPos.RetryTimeOut = Array.ConvertAll(retryTimeOut, StringToInt);
                 }
                 catch (Exception ex)
                 {
@@ -167,7 +167,7 @@ namespace PcPosActivex
             {
                 try
                 {
-                    return string.Join(",", Array.ConvertAll(_pcPos.ResponseTimeOut, IntArrayToStringArray));
+                    return string.Join(",", Array.ConvertAll(_pcPos.ResponseTimeOut, IntToString));
                 }
                 catch (Exception ex)
                 {
@@ -180,7 +180,7 @@ namespace PcPosActivex
                 try
                 {
                     var responseTimeout = value.Split(',');
-                    _pcPos.ResponseTimeOut = Array.ConvertAll(responseTimeout, ArrayStringToIntArray);
+                    _pcPos.ResponseTimeOut = Array.ConvertAll(responseTimeout, StringToInt);
                 }
                 catch (Exception ex)
                 {
@@ -206,7 +206,7 @@ namespace PcPosActivex
             try
             {
                 var serialize = JsonConvert.SerializeObject(pcPosDeviceList.Devices);
-                OnPosDiscoveryEvent?.Invoke(new string(serialize.ToCharArray()));
+                OnPosDiscoveryEvent?.Invoke(serialize);
             }
             catch (Exception ex)
             {
@@ -1050,7 +1050,7 @@ namespace PcPosActivex
             {
                 _pcPosSearch = new PcPosDiscovery();
                 _pcPosSearch.OnSearchPcPos += OnPosDiscovery;
-                _pcPosSearch.SearchPcPos(port == 0 ? 100 : port, timeout == 0 ? 1000 : timeout, PcPosOperationMode.Synchronous, (JobCancellationTokenSource)null);
+                _pcPosSearch.SearchPcPos(port == 0 ? 100 : port, timeout == 0 ? 1000 : timeout, PcPosOperationMode.Synchronous, null);
             }
             catch (Exception ex)
             {
@@ -1091,17 +1091,16 @@ namespace PcPosActivex
 
         public string GetSerialPort()
         {
-            var serialPortStringList = new List<string>(System.IO.Ports.SerialPort.GetPortNames());
-            return string.Join(",", serialPortStringList.ToArray());
+            return string.Join(",", System.IO.Ports.SerialPort.GetPortNames());
         }
 
-        private static int ArrayStringToIntArray(string input)
+        private static int StringToInt(string input)
         {
             if (!int.TryParse(input.Trim(), out var retValue)) return 0;
             return retValue;
         }
 
-        private string IntArrayToStringArray(int input)
+        private string IntToString(int input)
         {
             return input.ToString();
         }

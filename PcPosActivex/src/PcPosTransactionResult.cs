@@ -122,11 +122,10 @@ namespace PcPosActivex
             // PcPosStatus stores nothing. It is recomputed from this code through
             // Utility.ErrorMessage on every read, so setting the code alone keeps the message in
             // step.
-            PcPosStatusCode = ((PosResultBase)posResult).PcPosStatusCode;
+            PcPosStatusCode = posResult.PcPosStatusCode;
             ProcessingCode = posResult.ProcessingCode;
             TransactionNo = posResult.TransactionNo;
             TransactionTime = posResult.TransactionTime;
-            ApprovalCode = posResult.ApprovalCode;
             TerminalId = posResult.TerminalId;
             MerchantId = posResult.MerchantId;
             OptionalField = posResult.OptionalField;

@@ -65,7 +65,7 @@ namespace PcPosActivex.Interfaces
         void AsyncSaleTransaction();
 
         [DispId(0x10000205)]
-        void PcPosSearchPos(int port, int tiemout);
+        void PcPosSearchPos(int port, int timeout);
 
         [DispId(0x10000206)]
         void NewPcPos();
