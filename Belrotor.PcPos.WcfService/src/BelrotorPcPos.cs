@@ -73,16 +73,16 @@ namespace Belrotor.PcPos.WcfService
                     var dtype = Convert.ToInt32(instance.GetSettings().First(s => s.Name.Equals(deviceID, StringComparison.InvariantCultureIgnoreCase)).DeviceType);
                     switch (dtype)
                     {
-                        case 0://LAN
+                        case (int)DeviceType.IpPayment:
                             if (string.IsNullOrEmpty(pBaseInputData.ConnectionType))
                                 deviceType = "Lan";
                             posDeviceType = DeviceType.IpPayment;
                             break;
-                        case 1://MAGIC
+                        case (int)DeviceType.Magic:
                             deviceType = "Serial";
                             posDeviceType = DeviceType.Magic;
                             break;
-                        case 2://SERIAL
+                        case (int)DeviceType.Keyboard:
                             deviceType = "Serial";
                             posDeviceType = DeviceType.Keyboard;
                             break;
@@ -433,7 +433,7 @@ namespace Belrotor.PcPos.WcfService
                                 MerchantName = device.MerchantName,
                                 Port = device.Port,
                                 TerminalId = device.TerminalId,
-                                ConnectionType = 1,
+                                ConnectionType = (int)PcPosConnectionType.Lan,
                                 ComPort = string.Empty,
                             };
                             if (!searchResult.Contains(c))
@@ -461,18 +461,18 @@ namespace Belrotor.PcPos.WcfService
 
                             pcPos.ResponseTimeOut = pcPos.RetryTimeOut = new[] { 5000, 2000, 2000 };
 
-                            var pArray = pcPos.SyncGetPosDeviceInfo();
-                            if (pArray != null && !string.IsNullOrEmpty(pArray.TerminalId) && !string.IsNullOrEmpty(pArray.MerchantId))
+                            var posDevice = pcPos.SyncGetPosDeviceInfo();
+                            if (posDevice != null && !string.IsNullOrEmpty(posDevice.TerminalId) && !string.IsNullOrEmpty(posDevice.MerchantId))
                             {
                                 var c = new Device
                                 {
-                                    Header = pArray.Header,
-                                    IpAddress = pArray.IpAddress,
-                                    MerchantId = pArray.MerchantId,
-                                    MerchantName = pArray.MerchantName,
-                                    Port = pArray.Port,
-                                    TerminalId = pArray.TerminalId,
-                                    ConnectionType = 0,
+                                    Header = posDevice.Header,
+                                    IpAddress = posDevice.IpAddress,
+                                    MerchantId = posDevice.MerchantId,
+                                    MerchantName = posDevice.MerchantName,
+                                    Port = posDevice.Port,
+                                    TerminalId = posDevice.TerminalId,
+                                    ConnectionType = (int)PcPosConnectionType.Serial,
                                     ComPort = comPort
                                 };
                                 searchResult.Add(c);
@@ -581,16 +581,16 @@ namespace Belrotor.PcPos.WcfService
                 }
 
                 Thread.Sleep(200);
-                var pArray = pcPos.SyncGetPosDeviceInfo();
-                var response = new Response.PosDeviceInfoResponse(pArray)
+                var posDevice = pcPos.SyncGetPosDeviceInfo();
+                var response = new Response.PosDeviceInfoResponse(posDevice)
                 {
                     DeviceType = ((int)deviceType).ToString()
                 };
-                if (pArray != null && !string.IsNullOrEmpty(pArray.Header))
+                if (posDevice != null && !string.IsNullOrEmpty(posDevice.Header))
                 {
                     response.OrderId = "";
                     response.ResponseCode = "0";
-                    response.PcPosStatusCode = 4;
+                    response.PcPosStatusCode = (int)BelrotorStatusCodes.Succeeded;
                 }
                 return response;
             }
@@ -698,16 +698,16 @@ namespace Belrotor.PcPos.WcfService
                 if (!string.IsNullOrEmpty(pInputData.MultiAccount) && pInputData.MultiAccount.Length != 0)
                 {
                     var accounts = new List<MultiAccountPosDivider>();
-                    var accountsex = new List<MultiAccountPosDividerEx>();
+                    var ibanAccounts = new List<MultiAccountPosDividerEx>();
 
-                    var customAcccount = false;
+                    var byIban = false;
 
                     if (pInputData.MultiAccount.StartsWith("IR", StringComparison.InvariantCultureIgnoreCase))
-                        customAcccount = true;
+                        byIban = true;
 
                     foreach (var item in pInputData.MultiAccount.Split(','))
                     {
-                        if (customAcccount)
+                        if (byIban)
                         {
                             MultiAccountPosDividerEx m = new MultiAccountPosDividerEx
                             {
@@ -715,7 +715,7 @@ namespace Belrotor.PcPos.WcfService
                                 Iban = item.Split(':')[0],
                                 Value = item.Split(':')[1],
                             };
-                            accountsex.Add(m);
+                            ibanAccounts.Add(m);
                         }
                         else
                         {
@@ -731,9 +731,9 @@ namespace Belrotor.PcPos.WcfService
                     var errCode = 0;
                     if (pInputData.DivideType.Equals("1", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (customAcccount)
+                        if (byIban)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.PercentOld, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, ibanAccounts, MultiAccountMode.PercentOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -776,9 +776,9 @@ namespace Belrotor.PcPos.WcfService
                     }
                     else if (pInputData.DivideType.Equals("2", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (customAcccount)
+                        if (byIban)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.AmountOld, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, ibanAccounts, MultiAccountMode.AmountOld, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -821,9 +821,9 @@ namespace Belrotor.PcPos.WcfService
                     }
                     else if (pInputData.DivideType.Equals("3", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (customAcccount)
+                        if (byIban)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.PercentNew, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, ibanAccounts, MultiAccountMode.PercentNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {
@@ -866,9 +866,9 @@ namespace Belrotor.PcPos.WcfService
                     }
                     else if (pInputData.DivideType.Equals("4", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        if (customAcccount)
+                        if (byIban)
                         {
-                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, accountsex, MultiAccountMode.AmountNew, out errCode))
+                            if (!pcPos.SetMultiAccountData(pInputData.TerminalId, pInputData.MerchantId, ibanAccounts, MultiAccountMode.AmountNew, out errCode))
                             {
                                 if (errCode == 6)
                                 {
