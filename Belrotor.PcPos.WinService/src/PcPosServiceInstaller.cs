@@ -81,16 +81,15 @@ namespace Belrotor.PcPos.WinService
                 var seList = new List<ServiceEndpointElement>();
                 foreach (ServiceEndpointElement se in service.Endpoints)
                 {
-                    var localse = se;
                     if (se.Name.Equals("httpEndpoint", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        localse.Address = new Uri(httpAddress);
+                        se.Address = new Uri(httpAddress);
                     }
                     else if (se.Name.Equals("httpsEndpoint", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        localse.Address = new Uri(httpsAddress);
+                        se.Address = new Uri(httpsAddress);
                     }
-                    seList.Add(localse);
+                    seList.Add(se);
                 }
 
                 service.Endpoints.Clear();
@@ -138,8 +137,6 @@ namespace Belrotor.PcPos.WinService
                 .Replace(primaryHttpsAddress, httpsAddress);
 
             File.WriteAllText(clientCodeFilePath, clientCode);
-            var clientCodeDir = assembly.Location?.Remove(assembly.Location.LastIndexOf("Sample Code") + 1);
-            Directory.Exists(clientCodeDir);
         }
 
         /// <summary>
