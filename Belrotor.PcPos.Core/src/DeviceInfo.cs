@@ -87,7 +87,7 @@ namespace Belrotor.PcPos.Core
                     Common.Utility.LogPcPos(ex);
                 }
                 // The INM handshake must be acknowledged before the device request is sent.
-                var buffer = PcPosBaseMessage.BuildINM(Modem, FrameVersion.Belrotor).Transmit(this, orderId, out int length);
+                var buffer = PcPosBaseMessage.BuildINM(Modem, FrameVersion.Belrotor).Transmit(this, orderId, out int pcPosStatusCode);
                 if (State == PacketType.ACK)
                 {
                     var req = new NonTransactionMessage();
@@ -97,13 +97,13 @@ namespace Belrotor.PcPos.Core
                     // Function code "0005" selects the device-details request.
                     req.SetFunctionCode(FunctionCodeV1.PosDeviceInfoReq);
 
-                    buffer = req.Transmit(this, orderId, out length);
+                    buffer = req.Transmit(this, orderId, out pcPosStatusCode);
                     if (State == PacketType.ACK)
                     {
                         try
                         {
                             buffer = Modem.Receive();
-                            var result = Analyze(buffer, orderId, out length);
+                            var result = Analyze(buffer, orderId, out pcPosStatusCode);
                             if (State == PacketType.RES)
                             {
                                 return result;

@@ -109,7 +109,7 @@ namespace Belrotor.PcPos.Core
         /// </summary>
         internal override PosResult Perform(string serialNo, string orderId)
         {
-            NonTransactionMessage trManager = new NonTransactionMessage();
+            NonTransactionMessage message = new NonTransactionMessage();
             var result = new PosResult();
 
             try
@@ -137,22 +137,22 @@ namespace Belrotor.PcPos.Core
 
                 // The handshake frame uses FrameVersion.Belrotor while the request itself uses
                 // BelrotorV2.
-                var packetTypePlaceHolder = new NonTransactionMessage();
-                packetTypePlaceHolder.SetPacketType(PacketType.INM);
-                packetTypePlaceHolder.SetVersion(FrameVersion.Belrotor);
-                var request = Transmit(packetTypePlaceHolder, OrderId, out PcPosStatusCode);
+                var inmRequest = new NonTransactionMessage();
+                inmRequest.SetPacketType(PacketType.INM);
+                inmRequest.SetVersion(FrameVersion.Belrotor);
+                var buffer = Transmit(inmRequest, OrderId, out PcPosStatusCode);
 
                 // State is set by Transmit from the terminal's reply; anything other than Ack
                 // ends the flow with the current PcPosStatusCode.
                 if (State == PacketType.ACK)
                 {
-                    trManager = new NonTransactionMessage();
-                    trManager.SetPacketType(PacketType.REQ);
-                    trManager.SetVersion(FrameVersion.BelrotorV2);
-                    trManager.SetSerialNo(serialNo);
-                    trManager.SetFunctionCode(TransactionFunctionCode); // تراکنش فودبسکت سیف
-                    trManager.SetAmount(Amount);
-                    request = Transmit(trManager, OrderId, out PcPosStatusCode);
+                    message = new NonTransactionMessage();
+                    message.SetPacketType(PacketType.REQ);
+                    message.SetVersion(FrameVersion.BelrotorV2);
+                    message.SetSerialNo(serialNo);
+                    message.SetFunctionCode(TransactionFunctionCode); // تراکنش فودبسکت سیف
+                    message.SetAmount(Amount);
+                    buffer = Transmit(message, OrderId, out PcPosStatusCode);
 
                     if (State == PacketType.ACK)
                     {
@@ -160,8 +160,8 @@ namespace Belrotor.PcPos.Core
                         {
                             // Analyze sets State and, for a Response, fills Result from the
                             // received frame.
-                            request = Modem.Receive();
-                            Analyze(request, OrderId, out PcPosStatusCode);
+                            buffer = Modem.Receive();
+                            Analyze(buffer, OrderId, out PcPosStatusCode);
 
                             if (State == PacketType.RES)
                             {
@@ -186,23 +186,23 @@ namespace Belrotor.PcPos.Core
                             // skipped only when canceled.
                             if (!IsCanceled)
                             {
-                                trManager = new NonTransactionMessage();
+                                message = new NonTransactionMessage();
 
                                 if (State == PacketType.RES || State == PacketType.EOT)
                                 {
-                                    trManager.SetPacketType(PacketType.ACK);
+                                    message.SetPacketType(PacketType.ACK);
                                 }
                                 else if (Modem.HasTimeoutError)
                                 {
-                                    trManager.SetPacketType(PacketType.EOT);
+                                    message.SetPacketType(PacketType.EOT);
                                 }
                                 else
                                 {
-                                    trManager.SetPacketType(PacketType.NAK);
+                                    message.SetPacketType(PacketType.NAK);
                                 }
 
-                                trManager.SetVersion(FrameVersion.Belrotor);
-                                Modem.Send(trManager);
+                                message.SetVersion(FrameVersion.Belrotor);
+                                Modem.Send(message);
                             }
                         }
                     }
