@@ -95,17 +95,17 @@ namespace Belrotor.PcPos.Core.MessageEngine
                     {
                         byte[] key = new byte[16];
                         var finalFrame = new List<byte>();
-                        byte[] serial= { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                        byte[] seri = Encoding.ASCII.GetBytes(SerialNo);
+                        byte[] encryptionKey1 = { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                        byte[] serialNo = Encoding.ASCII.GetBytes(SerialNo);
                         finalFrame.AddRange(Encoding.ASCII.GetBytes(frame.ToArray().Length.ToString("000")));
                         finalFrame.AddRange(frame);
                         finalFrame.Add(Utility.GetLRC(frame.ToArray()));
                         for (var i = 0; i < 16; i++)
                         {
-                            key[i] = (byte)(serial[i] * seri[i]);
+                            key[i] = (byte)(encryptionKey1[i] * serialNo[i]);
                         }
-                        using (var decrypt = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.Zeros })
-                        using (var encryptor = decrypt.CreateEncryptor())
+                        using (var des = new TripleDESCryptoServiceProvider { Key = key, Mode = CipherMode.ECB, Padding = PaddingMode.Zeros })
+                        using (var encryptor = des.CreateEncryptor())
                             return encryptor.
                   TransformFinalBlock(finalFrame.ToArray(), 0, finalFrame.ToArray().Length);
                     }
